@@ -1,0 +1,24 @@
+// Stand-in for the game's natural objects: trees, logs, rocks and other destructibles (what breaking them shows).
+using UnityEngine;
+
+public class Destructible : MonoBehaviour
+{
+    public float m_health = 50f;
+    public EffectList m_destroyedEffect = new EffectList();
+}
+
+public class TreeBase : MonoBehaviour
+{
+}
+
+public class TreeLog : MonoBehaviour
+{
+}
+
+public class MineRock : MonoBehaviour
+{
+}
+
+public class MineRock5 : MonoBehaviour
+{
+}
