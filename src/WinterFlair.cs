@@ -75,7 +75,7 @@ internal static class WinterEffects
         var em = ps.emission;
         em.rateOverTime = new ParticleSystem.MinMaxCurve(12f);
         ParticleKit.Box(ps, new Vector3(16f, 5f, 16f), 2.5f);
-        ParticleKit.Wander(ps, 0.25f, 0.3f, 0.2f, move: false);
+        ParticleKit.Wander(ps, 0.25f, 0.3f, 0.2f);
         var col = ps.colorOverLifetime;
         col.enabled = true;
         // Zigzag twinkle within each life: off->on->off->on->off.
@@ -121,8 +121,8 @@ internal static class WinterEffects
         var rot = ps.rotationOverLifetime;
         rot.enabled = true;
         rot.z = new ParticleSystem.MinMaxCurve(-1.5f, 1.5f);
-        ParticleKit.Wander(ps, 0.5f, 0.7f, 0.4f, move: false);
-        ParticleKit.Fade(ps, 0.05f, peak: 0.8f);
+        ParticleKit.Wander(ps, 0.5f, 0.7f, 0.4f);
+        ParticleKit.Fade(ps, 0.05f, 0.8f);
         ParticleKit.Finish(go, ps, mat);
         return root;
     }
@@ -222,7 +222,7 @@ internal static class WinterEffects
         vel.x = new ParticleSystem.MinMaxCurve(0f, 0f);
         vel.y = new ParticleSystem.MinMaxCurve(-0.2f, 0.2f);    // slow climb or slow descent
         vel.z = new ParticleSystem.MinMaxCurve(0f, 0f);
-        ParticleKit.Wander(ps, 0.3f, 0.15f, 0.2f, move: false);
+        ParticleKit.Wander(ps, 0.3f, 0.15f, 0.2f);
         ParticleKit.Fade(ps, 0.1f, 0.9f);
         ParticleKit.Flap(ps, 2, 90); // two-frame wing beat
         return ParticleKit.Finish(go, ps, mat);
