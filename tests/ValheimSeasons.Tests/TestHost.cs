@@ -1,0 +1,34 @@
+using System.IO;
+using Example;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace ValheimSeasons.Tests
+{
+    /// <summary>The plugin is loaded once per run through the example's host code; each test gets a
+    /// fresh world.</summary>
+    internal static class TestHost
+    {
+        internal static readonly string ConfigDir = Path.Combine(Path.GetTempPath(), "vs-tests-" + System.Environment.ProcessId);
+        private static bool _world;
+
+        internal static void NewWorld()
+        {
+            Host.LoadPlugin(ConfigDir);
+            if (_world) Host.StopWorld();
+            global::Terminal.Lines.Clear();
+            global::MessageHud.Shown.Clear();
+            Host.StartWorld();
+            _world = true;
+        }
+
+        /// <summary>Types a console line and returns what the console printed for it.</summary>
+        internal static string Type(string line, float seconds = 3f)
+        {
+            int from = global::Terminal.Lines.Count;
+            Host.Type(line, seconds);
+            return string.Join("\n", global::Terminal.Lines.GetRange(from, global::Terminal.Lines.Count - from));
+        }
+    }
+}
