@@ -3,7 +3,7 @@ using System;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-public class Beehive : MonoBehaviour
+public class Beehive : MonoBehaviour, Interactable
 {
     public string m_name = "Beehive";
     public float m_secPerUnit = 1200f;

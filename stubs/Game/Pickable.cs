@@ -3,7 +3,7 @@ using System;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-public class Pickable : MonoBehaviour
+public class Pickable : MonoBehaviour, Interactable
 {
     public GameObject m_itemPrefab;
     public int m_amount = 1;
@@ -87,11 +87,11 @@ public class Pickable : MonoBehaviour
 
     internal static double WorldTime() => ZNet.instance != null ? ZNet.instance.GetTimeSeconds() : Time.time;
 
-    // Puts items in the local player's hands and says so in the top-left corner, as the game does.
+    // Puts the items in the local player's inventory and says so in the top-left corner, as the game does.
     internal static void GiveItems(GameObject item, int amount)
     {
         Player player = Player.m_localPlayer;
-        if (item == null || amount <= 0 || player == null) return;
+        if (item == null || amount <= 0 || player == null || !player.GetInventory().AddItem(item, amount)) return;
         player.Message(MessageHud.MessageType.TopLeft, "Picked up " + item.name + " x" + amount);
     }
 }

@@ -4,7 +4,7 @@ using System.Runtime.CompilerServices;
 using System.Text;
 using UnityEngine;
 
-public class Trader : MonoBehaviour
+public class Trader : MonoBehaviour, Interactable
 {
     public string m_name = "";
     public List<TradeItem> m_items = new List<TradeItem>();

@@ -17,6 +17,10 @@ namespace ValheimSeasons.Tests
         {
             Host.LoadPlugin(ConfigDir);
             if (_world) Host.StopWorld();
+            // A locked season and the cheat switch are the world's and the player's, not the next test's.
+            string worlds = Path.Combine(ConfigDir, "ValheimSeasons", "worlds");
+            if (Directory.Exists(worlds)) Directory.Delete(worlds, true);
+            global::Terminal.m_cheat = false;
             global::Terminal.Lines.Clear();
             global::MessageHud.Shown.Clear();
             Host.StartWorld();
