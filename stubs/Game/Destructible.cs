@@ -3,7 +3,6 @@ using UnityEngine;
 
 public class Destructible : MonoBehaviour
 {
-    public float m_health = 50f;
     public EffectList m_destroyedEffect = new EffectList();
 }
 

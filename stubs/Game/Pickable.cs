@@ -54,7 +54,7 @@ public class Pickable : MonoBehaviour, Interactable
     [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetHoverText() => GetName() + (CanBePicked() ? "\n[E] Pick" : "");
 
-    public string GetName() => m_overrideName.Length > 0 ? m_overrideName : m_itemPrefab != null ? m_itemPrefab.name : name;
+    private string GetName() => m_overrideName.Length > 0 ? m_overrideName : m_itemPrefab != null ? m_itemPrefab.name : name;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Interact(Humanoid character, bool repeat, bool alt)

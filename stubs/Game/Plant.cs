@@ -31,7 +31,7 @@ public class Plant : MonoBehaviour
     public float GetGrowTime() => m_growTime;
 
     // Seconds of world time since planting.
-    public double TimeSincePlanted()
+    private double TimeSincePlanted()
     {
         ZDO zdo = m_nview != null && m_nview.IsValid() ? m_nview.GetZDO() : null;
         long t = zdo != null ? zdo.GetLong(ZDOVars.s_plantTime, 0L) : 0L;

@@ -30,8 +30,6 @@ public class Procreation : MonoBehaviour
         Procreate();
     }
 
-    public bool IsPregnant() => m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetLong(s_pregnant, 0L) != 0L;
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Procreate()
     {

@@ -28,7 +28,7 @@ public class Ship : MonoBehaviour
         m_sailSpeed = speed;
     }
 
-    public bool IsOwner() => m_nview != null && m_nview.IsValid() && m_nview.IsOwner();
+    private bool IsOwner() => m_nview != null && m_nview.IsValid() && m_nview.IsOwner();
 
     private void FixedUpdate()
     {
