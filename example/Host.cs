@@ -51,6 +51,9 @@ namespace Example
                 case "wait":
                     Engine.Run(float.Parse(w[1], System.Globalization.CultureInfo.InvariantCulture));
                     return;
+                case "key":
+                    Input.Press(System.Enum.Parse<KeyCode>(w[1], true));
+                    break;
                 default:
                     global::Console.instance.TryRunCommand(line);
                     break;

@@ -159,6 +159,8 @@ namespace ValheimSeasons
                 + "\n" + SeasonClock.Outlook(canTest ? "hours" : SeasonClock.Timer);
             if (_testing)
                 text += "\n" + Lang.F("info.testing", "Test preview: {0}, stage {1} (only on this machine).", SeasonText.Name(_testSeason), SeasonPhase.Step);
+            else if (SeasonPhase.Step > 0)
+                text += "\n" + Lang.F("info.transition", "Turning to {0}: stage {1} of {2}.", SeasonText.Name(SeasonPhase.Next), SeasonPhase.Step, SeasonPhase.Steps);
             return text;
         }
     }

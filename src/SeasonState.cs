@@ -26,8 +26,8 @@ namespace ValheimSeasons
 
         internal static SeasonState Read(ZPackage p)
         {
-            // Both header ints are always read before the check, so the package keeps its position
-            // on a mismatch.
+            // Another protocol's layout is unknown, so its schema int is not read; on a mismatch the
+            // caller drops the package.
             if (p.ReadInt() != Protocol || p.ReadInt() != SeasonMechanics.Schema)
                 throw new SeasonProtocolException();
             return new SeasonState
