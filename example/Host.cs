@@ -54,6 +54,9 @@ namespace Example
                 case "key":
                     Input.Press(System.Enum.Parse<KeyCode>(w[1], true));
                     break;
+                case "language":
+                    global::Localization.SetLanguage(w[1]);
+                    break;
                 default:
                     global::Console.instance.TryRunCommand(line);
                     break;
