@@ -61,7 +61,7 @@ namespace ValheimSeasons.Tests
         {
             TestHost.NewWorld();
             TestHost.Type("devcommands");
-            TestHost.Type("skiptime 50400"); // day 29 of 30: fall, two thirds into the transition
+            TestHost.Type("skiptime 50400"); // day 29: fall, in its transition to winter
             var blended = SeasonWeather.Adjust(List("Clear", "Rain"));
             Assert.InRange(Share(blended, "Rain"), 0.01f, 0.99f);
             Assert.InRange(Share(blended, "Snow"), 0.01f, 0.99f);
