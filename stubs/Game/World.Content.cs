@@ -63,6 +63,16 @@ public static partial class World
         Creature(scene, "Fenring", 150f, 3f, 10f, step);
         Creature(scene, "Deathsquito", 10f, 8f, 12f, null);
         Creature(scene, "Eikthyr", 500f, 3f, 8f, step).GetComponent<Character>().m_boss = true;
+        // Creatures of the other biomes that the default settings name; fish and birds are plain prefabs.
+        foreach (string name in new[] { "Hare", "Goblin", "SeekerBrood", "SeekerBrute", "Tick", "Blob", "Leech", "Dverger" })
+            Creature(scene, name, 50f, 2f, 6f, step);
+        Creature(scene, "Gjall", 1500f, 3f, 6f, null);
+        foreach (string name in new[] { "Fish1", "Seagal", "Crow" })
+        {
+            GameObject go = Prefab(name);
+            go.AddComponent<ZNetView>();
+            scene.m_prefabs.Add(go);
+        }
 
         // The ship: body, net view, hull and collider first, an impact effect below, the Ship last.
         GameObject ship = Prefab("Karve");
