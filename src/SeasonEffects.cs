@@ -32,13 +32,15 @@ namespace ValheimSeasons
 
         internal static void Tick(float dt)
         {
-            _timer += dt;
             Player p = Player.m_localPlayer;
-            if (_timer < 1f || p == null || Plugin.Headless || p.GetSEMan() == null) return;
-            _timer = 0f;
+            if (p == null || Plugin.Headless || p.GetSEMan() == null) return;
             SEMan se = p.GetSEMan();
             bool on = SeasonClient.Active && SeasonClient.Rules.Effects;
             Season cur = SeasonClient.Current;
+            // Once a second for the tooltip, or at once when the season's effect is missing.
+            _timer += dt;
+            if (_timer < 1f && (!on || se.HaveStatusEffect(Hash(cur)))) return;
+            _timer = 0f;
             for (int i = 0; i < 4; i++)
                 if ((!on || i != (int)cur) && se.HaveStatusEffect(Hash((Season)i))) se.RemoveStatusEffect(Hash((Season)i), true);
             if (!on) return;
