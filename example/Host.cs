@@ -57,6 +57,15 @@ namespace Example
                 case "language":
                     global::Localization.SetLanguage(w[1]);
                     break;
+                case "interact":
+                    Vector3 me = global::Player.m_localPlayer.transform.position;
+                    GameObject near = null;
+                    foreach (GameObject go in Object.FindObjectsByType<GameObject>(FindObjectsSortMode.None))
+                        if (go.name.StartsWith(w[1]) && go.GetComponent<global::Interactable>() != null
+                            && (near == null || Vector3.Distance(me, go.transform.position) < Vector3.Distance(me, near.transform.position)))
+                            near = go;
+                    near.GetComponent<global::Interactable>().Interact(global::Player.m_localPlayer, false, false);
+                    break;
                 default:
                     global::Console.instance.TryRunCommand(line);
                     break;
