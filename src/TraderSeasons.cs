@@ -91,6 +91,7 @@ namespace ValheimSeasons
             if (ObjectDB.instance == null) { _extrasSrc = null; return; } // cliente no menu: tenta depois de novo
             foreach (StockEntry se in ParseStock(src))
             {
+                if (!se.Ok) continue;
                 GameObject pre = ObjectDB.instance.GetItemPrefab(se.Item);
                 ItemDrop drop = pre != null ? pre.GetComponent<ItemDrop>() : null;
                 if (drop == null) continue;
@@ -135,8 +136,7 @@ namespace ValheimSeasons
                     // both are known.
                     se.Ok &= se.Who.Length > 0 && se.Item.Length > 0;
                 }
-                // Every non-empty token is returned, valid or not; BuildExtras does not check Ok
-                // and instead relies on the prefab lookup to drop bad entries.
+                // Every non-empty token is returned, valid or not; BuildExtras skips those not Ok.
                 r.Add(se);
             }
             return r;
