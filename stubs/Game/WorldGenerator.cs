@@ -1,5 +1,6 @@
 // Stand-in for the game's world generator: biome and ground height by position, from a small fixed map
 // (land areas around the spawn, sea elsewhere, the Deep North and the Ashlands at the far ends).
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public class WorldGenerator
@@ -29,6 +30,7 @@ public class WorldGenerator
     public Heightmap.Biome GetBiome(Vector3 point) { return GetBiome(point.x, point.z); }
     public Heightmap.Biome GetBiome(float wx, float wy, float oceanLevel, bool waterAlwaysOcean) { return GetBiome(wx, wy); }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public Heightmap.Biome GetBiome(float x, float z)
     {
         if (x * x + z * z > worldSize * worldSize) return Heightmap.Biome.Ocean;
