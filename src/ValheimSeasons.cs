@@ -113,7 +113,6 @@ namespace ValheimSeasons
                 if (c > 0) { map[pair.Substring(0, c).Trim().ToLowerInvariant()] = pair.Substring(c + 1).ToLowerInvariant(); }
             }
             if (map.Count == 0) { return; } // sem config: eventos vanilla
-            var seasonTag = Mech.S == Season.Spring ? "spring" : Mech.S == Season.Summer ? "summer" : Mech.S == Season.Fall ? "fall" : "winter";
             // Walks backwards so that RemoveAt does not shift entries that have not been visited
             // yet.
             for (int i = list.Count - 1; i >= 0; i--)
@@ -125,9 +124,10 @@ namespace ValheimSeasons
                 object prefab = entry?.GetType().GetProperty("Key")?.GetValue(entry);
                 string name = prefab == null ? "" : (AccessTools.Field(prefab.GetType(), "m_name")?.GetValue(prefab) as string) ?? "";
                 // Events missing from EventSeasons are always kept. A listed event is removed
-                // unless its season text contains the current tag, by substring, so "spring
-                // summer" or "spring,summer" both work.
-                if (map.TryGetValue(name.ToLowerInvariant(), out var seasons) && !seasons.Contains(seasonTag))
+                // unless one of its seasons ("spring+summer" or "spring summer", in any language
+                // SeasonText knows, as the validator accepts) is the current one.
+                if (map.TryGetValue(name.ToLowerInvariant(), out var seasons)
+                    && !Array.Exists(seasons.Split('+', ' '), w => SeasonText.TryParse(w, out Season s) && s == Mech.S))
                 {
                     list.RemoveAt(i);
                 }
