@@ -51,11 +51,28 @@ namespace Example
                 case "wait":
                     Engine.Run(float.Parse(w[1], System.Globalization.CultureInfo.InvariantCulture));
                     return;
+                case "use":
+                    Use(w[1]);
+                    break;
+                case "unequip":
+                    Player p = Player.m_localPlayer;
+                    p.UnequipItem(w[1] == "chest" ? p.m_chestItem : w[1] == "legs" ? p.m_legItem : w[1] == "left" ? p.m_leftItem : p.m_rightItem);
+                    break;
                 default:
                     global::Console.instance.TryRunCommand(line);
                     break;
             }
             Engine.Run(seconds);
+        }
+
+        /// <summary>The player eats a food or equips an item, from the inventory or else a new one (by prefab name).</summary>
+        private static void Use(string name)
+        {
+            Player p = Player.m_localPlayer;
+            ItemDrop.ItemData item = p.GetInventory().GetAllItems().Find(i => i.m_dropPrefab != null && i.m_dropPrefab.name == name)
+                ?? ObjectDB.instance.GetItemPrefab(name).GetComponent<ItemDrop>().m_itemData.Clone();
+            if (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Consumable) p.EatFood(item);
+            else p.EquipItem(item);
         }
     }
 }

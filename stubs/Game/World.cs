@@ -27,7 +27,7 @@ public static partial class World
         {
             StatusEffect e = ScriptableObject.CreateInstance<StatusEffect>();
             e.name = se;
-            e.m_name = "$se_" + se.ToLowerInvariant() + "_name";
+            e.m_name = se;
             e.m_ttl = se == "Wet" ? 120f : 0f;
             db.m_StatusEffects.Add(e);
             s_assets.Add(e);
@@ -37,7 +37,7 @@ public static partial class World
         WorldGenerator.instance = new WorldGenerator(znet.m_world);
         new GameObject("ZoneSystem").AddComponent<ZoneSystem>();
         new GameObject("EnvMan").AddComponent<EnvMan>();
-        new GameObject("Hud").AddComponent<MessageHud>();
+        new GameObject("Hud").AddComponent<MessageHud>().gameObject.AddComponent<Hud>();
         new GameObject("GameCamera").AddComponent<GameCamera>();
         new GameObject("Console").AddComponent<Console>();
         if (Localization.m_instance == null) Localization.instance.SetupLanguage(Localization.instance.GetSelectedLanguage());
