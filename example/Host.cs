@@ -57,6 +57,21 @@ namespace Example
                 case "language":
                     global::Localization.SetLanguage(w[1]);
                     break;
+                case "interact":
+                    Vector3 me = global::Player.m_localPlayer.transform.position;
+                    GameObject near = null;
+                    foreach (GameObject go in Object.FindObjectsByType<GameObject>(FindObjectsSortMode.None))
+                        if (go.name.StartsWith(w[1]) && (go.GetComponent<global::Interactable>() != null || go.GetComponent<global::Hoverable>() != null)
+                            && (near == null || Vector3.Distance(me, go.transform.position) < Vector3.Distance(me, near.transform.position)))
+                            near = go;
+                    if (near == null) break;
+                    // What the player sees looking at it, then the use key.
+                    if (near.GetComponent<global::Hoverable>() != null) System.Console.WriteLine("[Hover] " + near.GetComponent<global::Hoverable>().GetHoverText());
+                    near.GetComponent<global::Interactable>()?.Interact(global::Player.m_localPlayer, false, false);
+                    break;
+                case "place":
+                    global::Player.m_localPlayer.TryPlacePiece(global::ZNetScene.instance.GetPrefab(w[1]).GetComponent<global::Piece>());
+                    break;
                 default:
                     global::Console.instance.TryRunCommand(line);
                     break;

@@ -3,7 +3,7 @@ using System;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-public class Beehive : MonoBehaviour, Interactable
+public class Beehive : MonoBehaviour, Interactable, Hoverable
 {
     public string m_name = "Beehive";
     public float m_secPerUnit = 1200f;
@@ -31,7 +31,7 @@ public class Beehive : MonoBehaviour, Interactable
 
     public int GetHoneyLevel() => m_nview != null && m_nview.IsValid() ? (int)m_nview.GetZDO().GetLong(s_level, 0L) : 0;
 
-    // Adds the world time passed since the last call to the work done; each m_secPerUnit of it is a unit of honey.
+    // Each second of world time passed since the last call makes 1/m_secPerUnit of a unit of honey (m_secPerUnit as it is at the call).
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void UpdateBees()
     {
@@ -41,16 +41,16 @@ public class Beehive : MonoBehaviour, Interactable
         long last = zdo.GetLong(s_lastTime, 0L);
         zdo.Set(s_lastTime, TimeSpan.FromSeconds(now).Ticks);
         if (last == 0L) return;
-        double product = zdo.GetLong(s_product, 0L) / 1000.0 + (now - new TimeSpan(last).TotalSeconds);
+        double product = zdo.GetLong(s_product, 0L) / 1e6 + (now - new TimeSpan(last).TotalSeconds) / m_secPerUnit;
         int level = GetHoneyLevel();
-        while (level < m_maxHoney && product >= m_secPerUnit)
+        while (level < m_maxHoney && product >= 1.0)
         {
-            product -= m_secPerUnit;
+            product -= 1.0;
             level++;
         }
         if (level >= m_maxHoney) product = 0.0;
         zdo.Set(s_level, (long)level);
-        zdo.Set(s_product, (long)(product * 1000.0));
+        zdo.Set(s_product, (long)(product * 1e6));
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

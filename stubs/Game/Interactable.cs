@@ -1,5 +1,10 @@
-// Stand-in for the game's interface of what the player can interact with (pick, open, take from).
+// Stand-in for the game's interfaces of what the player can interact with (pick, open, take from) and what shows a text when looked at.
 public interface Interactable
 {
     bool Interact(Humanoid user, bool hold, bool alt);
+}
+
+public interface Hoverable
+{
+    string GetHoverText();
 }

@@ -3,7 +3,7 @@ using System;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-public class Pickable : MonoBehaviour, Interactable
+public class Pickable : MonoBehaviour, Interactable, Hoverable
 {
     public GameObject m_itemPrefab;
     public int m_amount = 1;

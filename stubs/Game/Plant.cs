@@ -3,7 +3,7 @@ using System;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-public class Plant : MonoBehaviour
+public class Plant : MonoBehaviour, Hoverable
 {
     public string m_name = "";
     // Seconds of world time from planting to grown.
