@@ -35,8 +35,9 @@ internal static class CropCalendar
         if (_cal != null && _calCache == src) return _cal;
         _calCache = src;
         _cal = new Dictionary<string, HashSet<Season>>();
-        foreach (string part in src.Split(','))
+        foreach (string raw in src.Split(','))
         {
+            string part = raw.Trim();
             int colon = part.IndexOf(':');
             if (colon <= 0) continue;
             var seasons = new HashSet<Season>();
