@@ -45,10 +45,10 @@ public static partial class World
         rock.SetTexture("_MossTex", Tex("rock1_moss_d", new Color32(70, 120, 50, 255), false, default));
         Material stone = Mat("stonewall_ruin", "Custom/Piece", new Color32(110, 105, 100, 255), false);
 
-        // Effects of breaking ice and rock, and the ice prefabs that carry them.
-        Ice(scene, "IceBlocker", ice, Effect(scene, "sfx_iceblocker_destroyed", 2f), 4f);
-        Ice(scene, "ice_rock1", ice, Effect(scene, "sfx_rock_destroyed", 2f), 3f);
-        Ice(scene, "ice1", ice, Effect(scene, "sfx_ice_destroyed", 2f), 2f);
+        // Effects of breaking ice and rock, and the ice prefabs that carry them: an iceberg and two small floes.
+        Ice(scene, "IceBlocker", ice, Effect(scene, "sfx_iceblocker_destroyed", 2f), 12f);
+        Ice(scene, "ice_rock1", ice, Effect(scene, "sfx_rock_destroyed", 2f), 4f);
+        Ice(scene, "ice1", ice, Effect(scene, "sfx_ice_destroyed", 2f), 3f);
 
         // Creatures.
         Creature(scene, "Wolf", 80f, 2.5f, 9f, step, Drop(db, "RawMeat"));
@@ -275,10 +275,13 @@ public static partial class World
         GameObject go = Prefab(name);
         go.layer = LayerMask.NameToLayer("static_solid");
         go.AddComponent<ZNetView>();
-        Look(go, Vector3.zero, new Vector3(size, 1f, size), ice);
-        go.AddComponent<BoxCollider>().size = new Vector3(size, 1f, size);
+        Vector3 box = new Vector3(size, 1f, size);
+        Look(go, Vector3.zero, box, ice).AddComponent<MeshFilter>().sharedMesh = new Mesh { name = name, bounds = new Bounds(Vector3.zero, box) };
+        go.AddComponent<BoxCollider>().size = box;
         go.AddComponent<Destructible>().m_destroyedEffect.m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = fx } };
         scene.m_prefabs.Add(go);
+        // The Deep North's sea ice: vegetation floating on the water, up to twice its size.
+        ZoneSystem.instance.m_vegetation.Add(new ZoneVegetation { m_name = name, m_prefab = go, m_biome = Biome.DeepNorth, m_snapToWater = true, m_scaleMax = 2f });
     }
 
     private static CharacterDrop.Drop Drop(ObjectDB db, string item) => new CharacterDrop.Drop { m_prefab = db.GetItemPrefab(item) };

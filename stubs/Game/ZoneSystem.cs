@@ -27,7 +27,7 @@ public class ZoneSystem : MonoBehaviour
     }
 }
 
-/// <summary>One kind of vegetation the zones place: its prefab and where it grows.</summary>
+/// <summary>One kind of vegetation the zones place: its prefab, where it grows, its scale range and its height offset.</summary>
 public class ZoneVegetation
 {
     public string m_name = "";
@@ -35,4 +35,7 @@ public class ZoneVegetation
     public Heightmap.Biome m_biome;
     public bool m_enable = true;
     public bool m_snapToWater;
+    public float m_scaleMin = 1f;
+    public float m_scaleMax = 1f;
+    public float m_groundOffset;
 }
