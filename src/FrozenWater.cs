@@ -865,7 +865,7 @@ namespace ValheimSeasons
         {
             // Only renderers that use the fallback are swapped. Template floes keep their own
             // materials.
-            if (r == null || !_iceIsFallback) return;
+            if (r == null || r.sharedMaterial == null || r.sharedMaterial.name != "valheimseasons_ice") return;
             var mat = IceMaterial();
             if (r.sharedMaterial != mat) r.sharedMaterial = mat;
         }
