@@ -51,6 +51,14 @@ namespace Example
                 case "wait":
                     Engine.Run(float.Parse(w[1], System.Globalization.CultureInfo.InvariantCulture));
                     return;
+                case "ship":
+                    // The player's ship: the one nearest to the player sets its sail.
+                    Ship ship = null;
+                    Vector3 me = Player.m_localPlayer.transform.position;
+                    foreach (Ship s in Object.FindObjectsByType<Ship>(FindObjectsSortMode.None))
+                        if (ship == null || (s.transform.position - me).sqrMagnitude < (ship.transform.position - me).sqrMagnitude) ship = s;
+                    ship?.Sail(float.Parse(w[1], System.Globalization.CultureInfo.InvariantCulture));
+                    break;
                 default:
                     global::Console.instance.TryRunCommand(line);
                     break;
