@@ -79,6 +79,14 @@ namespace Example
                     Player p = Player.m_localPlayer;
                     p.UnequipItem(w[1] == "chest" ? p.m_chestItem : w[1] == "legs" ? p.m_legItem : w[1] == "left" ? p.m_leftItem : p.m_rightItem);
                     break;
+                case "ship":
+                    // The player's ship: the one nearest to the player sets its sail.
+                    Ship ship = null;
+                    Vector3 at = Player.m_localPlayer.transform.position;
+                    foreach (Ship s in Object.FindObjectsByType<Ship>(FindObjectsSortMode.None))
+                        if (ship == null || (s.transform.position - at).sqrMagnitude < (ship.transform.position - at).sqrMagnitude) ship = s;
+                    ship?.Sail(float.Parse(w[1], System.Globalization.CultureInfo.InvariantCulture));
+                    break;
                 default:
                     global::Console.instance.TryRunCommand(line);
                     break;
