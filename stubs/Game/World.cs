@@ -83,6 +83,9 @@ public static partial class World
         Player player = go.AddComponent<Player>();
         player.m_name = "Human";
         player.m_breathParticles = breath.AddComponent<ParticleSystem>();
+        // Breath puffs come only from UpdateBreathParticles' Emit.
+        var puffs = player.m_breathParticles.emission;
+        puffs.rateOverTime = 0f;
         player.m_seasonalItemGroups.Add(Group("Yule", 12, 1, 1, 10, "HelmetYule", "piece_xmastree"));
         player.m_seasonalItemGroups.Add(Group("Midsummer", 6, 1, 6, 30, "HelmetMidsummerCrown", "piece_maypole"));
         player.m_seasonalItemGroups.Add(Group("Halloween", 10, 1, 10, 31, "HelmetPointyHat", "piece_jackoturnip"));

@@ -137,7 +137,8 @@ namespace UnityEngine
             return go;
         }
 
-        // Fields pointing into the source hierarchy (also in arrays and lists) point to the clones.
+        // Fields pointing into the source hierarchy (also in arrays and lists) point to the clones; arrays and lists
+        // are the clone's own (as serialized fields are), not the source's.
         private static void Remap(Component k, Dictionary<Object, Object> map)
         {
             for (Type t = k.GetType(); t != typeof(Object); t = t.BaseType)
@@ -148,15 +149,14 @@ namespace UnityEngine
                     {
                         if (map.TryGetValue(o, out Object m)) f.SetValue(k, m);
                     }
-                    else if (v is Array a && typeof(Object).IsAssignableFrom(a.GetType().GetElementType()))
+                    else if (v is Array a)
                     {
                         var copy = (Array)a.Clone();
                         for (int i = 0; i < copy.Length; i++)
                             if (copy.GetValue(i) is Object e && map.TryGetValue(e, out Object m)) copy.SetValue(m, i);
                         f.SetValue(k, copy);
                     }
-                    else if (v is IList l && v.GetType().IsGenericType && v.GetType().GetGenericTypeDefinition() == typeof(List<>)
-                             && typeof(Object).IsAssignableFrom(v.GetType().GetGenericArguments()[0]))
+                    else if (v is IList l && v.GetType().IsGenericType && v.GetType().GetGenericTypeDefinition() == typeof(List<>))
                     {
                         var copy = (IList)Activator.CreateInstance(v.GetType());
                         foreach (object e in l) copy.Add(e is Object eo && map.TryGetValue(eo, out Object m) ? m : e);
