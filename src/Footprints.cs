@@ -38,7 +38,7 @@ namespace ValheimSeasons
             }
         }
 
-        internal static void Reset() { _ready = false; _marks = null; }
+        internal static void Reset() { _ready = false; _marks = null; _tunedFor = -1f; }
 
         private static bool Reflect()
         {
