@@ -110,7 +110,7 @@ namespace ValheimSeasons.Tests
             Assert.True(Has("Wet"));
 
             TestHost.Type("season set summer");
-            TestHost.Type("goto 0 600");
+            TestHost.Type("goto 0 600", 6f);
             Assert.True(Has("ValheimSeason_Refresh"));
             Assert.False(Has("Wet"));
             P.GetSEMan().RemoveStatusEffect(Survival.RefreshHash);
@@ -127,13 +127,13 @@ namespace ValheimSeasons.Tests
             TestHost.Type("skiptime 18000");
             TestHost.Type("goto 0 600");
             Assert.False(Has("ValheimSeason_Heat"));
-            TestHost.Type("skiptime 9000");
+            TestHost.Type("skiptime 9000", 6f);
             Assert.True(Has("ValheimSeason_Heat"));
-            TestHost.Type("tod 0.9");
+            TestHost.Type("tod 0.9", 6f);
             Assert.False(Has("ValheimSeason_Heat"));
-            TestHost.Type("tod 0.5");
+            TestHost.Type("tod 0.5", 6f);
             Assert.True(Has("ValheimSeason_Heat"));
-            TestHost.Type("spawn wood_roof");
+            TestHost.Type("spawn wood_roof", 6f);
             Assert.False(Has("ValheimSeason_Heat"));
         }
 
