@@ -21,6 +21,14 @@ namespace Example
             Chainloader.LoadPlugin(typeof(ValheimSeasons.Plugin), _manager);
         }
 
+        /// <summary>Another plugin assembly, as the chainloader finds it in the plugins folder: each plugin in it is loaded.</summary>
+        public static void LoadPlugins(string assemblyPath)
+        {
+            foreach (System.Type t in System.Reflection.Assembly.LoadFrom(assemblyPath).GetTypes())
+                if (t.IsSubclassOf(typeof(BaseUnityPlugin)) && t.IsDefined(typeof(BepInPlugin), false))
+                    Chainloader.LoadPlugin(t, _manager);
+        }
+
         /// <summary>Loads the world and lets it run until the local player is in and the season came.</summary>
         public static void StartWorld()
         {
