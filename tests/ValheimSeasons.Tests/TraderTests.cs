@@ -112,7 +112,8 @@ namespace ValheimSeasons.Tests
                 // A season whose group differs from today's, so the switch shows.
                 TestHost.Type(byDate == null ? "season set winter" : "season set spring");
                 on.BoxedValue = false;
-                TestHost.Type("wait 3");
+                // The new rules come with the next state (2 s), the groups are redone every 2 s.
+                TestHost.Type("wait 5");
                 Assert.Same(byDate, p.m_currentSeason);
             }
             finally { on.BoxedValue = true; }
