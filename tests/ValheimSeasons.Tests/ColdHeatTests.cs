@@ -145,7 +145,7 @@ namespace ValheimSeasons.Tests
             TestHost.Type("use CookedMeat");
             TestHost.Type("goto 0 0");
             Assert.True(Has("ValheimSeason_Chill") && Has("ValheimSeason_Warm"));
-            TestHost.Type("season set spring");
+            TestHost.Type("season set spring", 6f);
             Assert.False(Has("ValheimSeason_Chill") || Has("ValheimSeason_Warm"));
         }
     }

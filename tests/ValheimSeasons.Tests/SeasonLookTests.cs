@@ -87,17 +87,22 @@ namespace ValheimSeasons.Tests
             var greyLeaf = new Material(Shader.Find("Custom/Vegetation")) { name = "beech_leaf_small", mainTexture = grey };
             string list = Plugin.Materials.Value;
             Plugin.Materials.Value = list + ", woodwall";
+            TextWriter was = System.Console.Out;
+            var log = new StringWriter();
             try
             {
+                System.Console.SetOut(log);
                 TestHost.Type("season set fall");
-                Until(() => Directory.GetFiles(Cache, "grey_leaf_d_Fall_*.skip").Length > 0);
-                Until(() => Mat("beech_leaf").mainTexture.name.ToLowerInvariant().EndsWith("_fall"));
+                // The pass has looked at every material once the plugin logs the world's season.
+                Until(() => log.ToString().Contains("Mundo em Fall"));
+                Assert.True(Mat("beech_leaf").mainTexture.name.ToLowerInvariant().EndsWith("_fall"));
                 Assert.Same(grey, greyLeaf.mainTexture);
                 Assert.Same(green, wall.mainTexture);
                 Assert.Equal(Color.white, wall.color);
             }
             finally
             {
+                System.Console.SetOut(was);
                 Plugin.Materials.Value = list;
                 UnityEngine.Object.Destroy(greyLeaf);
             }
