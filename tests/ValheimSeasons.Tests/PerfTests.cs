@@ -17,23 +17,10 @@ namespace ValheimSeasons.Tests
         private static int Emitters() =>
             UnityEngine.Object.FindObjectsByType<ParticleSystem>(FindObjectsSortMode.None).Count(p => p.name.StartsWith("ValheimSeasons"));
 
-        private static Material Mat(string name) =>
-            Resources.FindObjectsOfTypeAll<Material>().First(m => m.name == name);
 
         private static ClutterSystem.Clutter Flowers() =>
             ClutterSystem.instance.m_clutter.First(c => c.m_prefab.name == "grasscross_heath_flower");
 
-        // Frames pass until done, at most 60 s.
-        private static void Until(Func<bool> done)
-        {
-            var sw = Stopwatch.StartNew();
-            while (!done())
-            {
-                Assert.True(sw.Elapsed.TotalSeconds < 60, "timed out");
-                Engine.Frame();
-                System.Threading.Thread.Sleep(1);
-            }
-        }
 
         [Fact]
         public void PerfReportsAfterThreeSecondsWaitAndFiveOfMeasuring()
@@ -53,41 +40,41 @@ namespace ValheimSeasons.Tests
         public void ParticlesOffRemovesTheEmittersAtOnceAndOnBringsThemBack()
         {
             TestHost.NewWorld();
-            Until(() => Emitters() > 0);
+            TestHost.Until(() => Emitters() > 0);
             Assert.Contains("particles=yes", TestHost.Type("season perf particles"));
             Assert.Equal(0, Emitters());
             TestHost.Type("wait 20");
             Assert.Equal(0, Emitters());
             Assert.Contains("particles=no", TestHost.Type("season perf particles"));
-            Until(() => Emitters() > 0);
+            TestHost.Until(() => Emitters() > 0);
         }
 
         [Fact]
         public void TexturesOffPutsTheGameTexturesBackAndOnPaintsAgain()
         {
             TestHost.NewWorld();
-            Material leaf = Mat("beech_leaf");
+            Material leaf = TestHost.Mat("beech_leaf");
             Texture original = SeasonPainter.SourceOf(leaf.mainTexture);
-            Until(() => leaf.mainTexture != original);
+            TestHost.Until(() => leaf.mainTexture != original);
             TestHost.Type("season perf textures");
             Assert.Same(original, leaf.mainTexture);
             TestHost.Type("wait 20");
             Assert.Same(original, leaf.mainTexture);
             TestHost.Type("season perf textures");
-            Until(() => leaf.mainTexture != original);
+            TestHost.Until(() => leaf.mainTexture != original);
         }
 
         [Fact]
         public void FlowersOffPutsTheGameCluttersBackAndOnSpreadsThemAgain()
         {
             TestHost.NewWorld();
-            Until(() => (Flowers().m_biome & Heightmap.Biome.Meadows) != 0);
+            TestHost.Until(() => (Flowers().m_biome & Heightmap.Biome.Meadows) != 0);
             TestHost.Type("season perf flowers");
             Assert.Equal(Heightmap.Biome.Plains, Flowers().m_biome);
             TestHost.Type("wait 20");
             Assert.Equal(Heightmap.Biome.Plains, Flowers().m_biome);
             TestHost.Type("season perf flowers");
-            Until(() => (Flowers().m_biome & Heightmap.Biome.Meadows) != 0);
+            TestHost.Until(() => (Flowers().m_biome & Heightmap.Biome.Meadows) != 0);
         }
 
         [Fact]

@@ -13,20 +13,7 @@ namespace ValheimSeasons.Tests
     {
         private static readonly string Cache = Path.Combine(TestHost.ConfigDir, "ValheimSeasons", "cache");
 
-        private static Material Mat(string name) =>
-            Resources.FindObjectsOfTypeAll<Material>().First(m => m.name == name);
 
-        // Frames pass until done (painting runs in coroutines and worker threads), at most 60 s.
-        private static void Until(Func<bool> done)
-        {
-            var sw = Stopwatch.StartNew();
-            while (!done())
-            {
-                Assert.True(sw.Elapsed.TotalSeconds < 60, "timed out");
-                Engine.Frame();
-                System.Threading.Thread.Sleep(1);
-            }
-        }
 
         // Mean of red minus green over the opaque pixels: above 0 is warm (red over green).
         private static float Warmth(Texture tex) =>
@@ -38,10 +25,10 @@ namespace ValheimSeasons.Tests
         // Sets fall and returns beech_leaf's texture once the fall one (painted from the original) is on.
         private static Texture PaintedForFall()
         {
-            Material leaf = Mat("beech_leaf");
+            Material leaf = TestHost.Mat("beech_leaf");
             Texture original = SeasonPainter.SourceOf(leaf.mainTexture);
             TestHost.Type("season set fall");
-            Until(() => leaf.mainTexture.name.ToLowerInvariant().EndsWith("_fall"));
+            TestHost.Until(() => leaf.mainTexture.name.ToLowerInvariant().EndsWith("_fall"));
             Assert.Same(original, SeasonPainter.SourceOf(leaf.mainTexture));
             return leaf.mainTexture;
         }
@@ -50,10 +37,10 @@ namespace ValheimSeasons.Tests
         public void FallPaintsTheLeavesWarmAndClosingTheWorldPutsThemBack()
         {
             TestHost.NewWorld();
-            Texture original = SeasonPainter.SourceOf(Mat("beech_leaf").mainTexture);
+            Texture original = SeasonPainter.SourceOf(TestHost.Mat("beech_leaf").mainTexture);
             Assert.True(Warmth(original) < 0);
             Assert.True(Warmth(PaintedForFall()) > 0);
-            Material leaf = Mat("beech_leaf");
+            Material leaf = TestHost.Mat("beech_leaf");
             Host.StopWorld();
             Assert.Same(original, leaf.mainTexture);
         }
@@ -64,12 +51,12 @@ namespace ValheimSeasons.Tests
             TestHost.NewWorld();
             TestHost.Type("season set winter");
             Color32 mountain = Heightmap.GetBiomeColor(Heightmap.Biome.Mountain);
-            Until(() => MeadowsGround().Equals(mountain));
-            Until(() => SeasonPainter.IsSnowTile(Mat("rock1_moss").GetTexture("_MossTex")));
+            TestHost.Until(() => MeadowsGround().Equals(mountain));
+            TestHost.Until(() => SeasonPainter.IsSnowTile(TestHost.Mat("rock1_moss").GetTexture("_MossTex")));
             Plugin.SeasonalTerrain.Value = false;
             try
             {
-                Until(() => MeadowsGround().Equals(new Color32(90, 140, 50, 255)));
+                TestHost.Until(() => MeadowsGround().Equals(new Color32(90, 140, 50, 255)));
             }
             finally { Plugin.SeasonalTerrain.Value = true; }
         }
@@ -79,8 +66,8 @@ namespace ValheimSeasons.Tests
         {
             TestHost.NewWorld();
             // The piece's material, put on the list with a leaf texture, would be painted but for its protection.
-            Material wall = Mat("woodwall");
-            Texture green = SeasonPainter.SourceOf(Mat("beech_leaf").mainTexture);
+            Material wall = TestHost.Mat("woodwall");
+            Texture green = SeasonPainter.SourceOf(TestHost.Mat("beech_leaf").mainTexture);
             wall.mainTexture = green;
             var grey = new Texture2D(64, 64) { name = "grey_leaf_d" };
             grey.SetPixels32(Enumerable.Repeat(new Color32(128, 128, 128, 255), 64 * 64).ToArray());
@@ -94,8 +81,8 @@ namespace ValheimSeasons.Tests
                 System.Console.SetOut(log);
                 TestHost.Type("season set fall");
                 // The pass has looked at every material once the plugin logs the world's season.
-                Until(() => log.ToString().Contains("Mundo em Fall"));
-                Assert.True(Mat("beech_leaf").mainTexture.name.ToLowerInvariant().EndsWith("_fall"));
+                TestHost.Until(() => log.ToString().Contains("Mundo em Fall"));
+                Assert.True(TestHost.Mat("beech_leaf").mainTexture.name.ToLowerInvariant().EndsWith("_fall"));
                 Assert.Same(grey, greyLeaf.mainTexture);
                 Assert.Same(green, wall.mainTexture);
                 Assert.Equal(Color.white, wall.color);
@@ -113,7 +100,7 @@ namespace ValheimSeasons.Tests
         {
             TestHost.NewWorld();
             PaintedForFall();
-            Until(() => Directory.GetFiles(Cache, "beech_leaf_d_Fall_*.gsc").Length > 0);
+            TestHost.Until(() => Directory.GetFiles(Cache, "beech_leaf_d_Fall_*.gsc").Length > 0);
             string file = Directory.GetFiles(Cache, "beech_leaf_d_Fall_*.gsc")[0];
             File.WriteAllText(file, "not a texture, not a texture, not a texture");
             TestHost.NewWorld();

@@ -1,4 +1,7 @@
+using System;
+using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using Example;
 using Xunit;
 
@@ -33,6 +36,21 @@ namespace ValheimSeasons.Tests
             int from = global::Terminal.Lines.Count;
             Host.Type(line, seconds);
             return string.Join("\n", global::Terminal.Lines.GetRange(from, global::Terminal.Lines.Count - from));
+        }
+    
+        internal static UnityEngine.Material Mat(string name) =>
+            UnityEngine.Resources.FindObjectsOfTypeAll<UnityEngine.Material>().First(m => m.name == name);
+
+        /// <summary>Frames pass until done (coroutines and worker threads), at most 60 s.</summary>
+        internal static void Until(Func<bool> done)
+        {
+            var sw = Stopwatch.StartNew();
+            while (!done())
+            {
+                Assert.True(sw.Elapsed.TotalSeconds < 60, "timed out");
+                UnityEngine.Engine.Frame();
+                System.Threading.Thread.Sleep(1);
+            }
         }
     }
 }
