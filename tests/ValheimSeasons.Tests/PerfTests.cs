@@ -17,10 +17,8 @@ namespace ValheimSeasons.Tests
         private static int Emitters() =>
             UnityEngine.Object.FindObjectsByType<ParticleSystem>(FindObjectsSortMode.None).Count(p => p.name.StartsWith("ValheimSeasons"));
 
-
         private static ClutterSystem.Clutter Flowers() =>
             ClutterSystem.instance.m_clutter.First(c => c.m_prefab.name == "grasscross_heath_flower");
-
 
         [Fact]
         public void PerfReportsAfterThreeSecondsWaitAndFiveOfMeasuring()

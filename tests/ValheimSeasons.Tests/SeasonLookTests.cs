@@ -13,8 +13,6 @@ namespace ValheimSeasons.Tests
     {
         private static readonly string Cache = Path.Combine(TestHost.ConfigDir, "ValheimSeasons", "cache");
 
-
-
         // Mean of red minus green over the opaque pixels: above 0 is warm (red over green).
         private static float Warmth(Texture tex) =>
             (float)((Texture2D)tex).GetPixels32().Where(p => p.a > 128).Average(p => p.r - p.g);
