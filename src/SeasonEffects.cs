@@ -46,7 +46,8 @@ namespace ValheimSeasons
             if (!on) return;
             StatusEffect e = Effect(cur);
             e.m_tooltip = SeasonClock.Outlook(SeasonClock.Timer);
-            if (!se.HaveStatusEffect(Hash(cur))) se.AddStatusEffect(e, true, 0, 0f, -1);
+            StatusEffect held = se.GetStatusEffect(Hash(cur)) ?? se.AddStatusEffect(e, true, 0, 0f, -1);
+            if (held != null) { held.m_name = e.m_name; held.m_tooltip = e.m_tooltip; }
         }
 
         /// <summary>Takes the season's effect and the plugin's Chill, Refresh and Warm off the player.</summary>

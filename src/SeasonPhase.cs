@@ -163,6 +163,7 @@ namespace ValheimSeasons
         private static int _lastStep = -1;
         private static Season _lastSeason = (Season)(-1);
         private static double _lastWorldTime = -1d;
+        private static int _catchUp;
 
         internal static void Reset()
         {
@@ -170,6 +171,7 @@ namespace ValheimSeasons
             _vegStage = 0;
             _testStep = 0;
             _lastWorldTime = -1;
+            _catchUp = 0;
             _lastSeason = (Season)(-1);
         }
 
@@ -187,8 +189,11 @@ namespace ValheimSeasons
             double time = ZNet.instance != null ? ZNet.instance.GetTimeSeconds() : 0;
             // A jump of more than 120 s of world time between ticks, for example a sleep or a
             // reconnect, counts as a long absence. This lets vegetation catch up without waiting
-            // for night.
-            bool longAbsence = _lastWorldTime >= 0 && time - _lastWorldTime > 120;
+            // for night. The server sends the new day only every 2 s, so the catch-up stays open
+            // for the next few ticks.
+            if (_lastWorldTime >= 0 && time - _lastWorldTime > 120) _catchUp = 4;
+            bool longAbsence = _catchUp > 0;
+            _catchUp = Mathf.Max(0, _catchUp - 1);
             _lastWorldTime = time;
 
             // A new season resyncs all tracked state without refreshing, so no arrival message

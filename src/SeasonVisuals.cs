@@ -374,7 +374,6 @@ namespace ValheimSeasons
                         if (groundSeason == Season.Fall)
                         {
                             SetMossColor(mat, GoldMoss);
-                            mossed++;
                         }
                         var st = SeasonPainter.Request("moss", moss, groundSeason, Color.white, out var tex, out var req);
                         if (st == SeasonPainter.Status.Ready)

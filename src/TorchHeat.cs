@@ -108,21 +108,22 @@ internal static class Player_UpdateEnvStatusEffects_Patch
         => AccessTools.Method(typeof(Player), "UpdateEnvStatusEffects");
     private static bool Prepare() => TargetMethod() != null && NearFire != null;
 
-    private static void Prefix(Player __instance, out bool __state)
+    private static void Prefix(Player __instance, out float __state)
     {
-        __state = false;
+        __state = 0f;
         // Only acts while a torch or lava is providing heat.
         if (__instance != Player.m_localPlayer || (!TorchHeat.LocalHasTorch && !TorchHeat.LocalNearLava)) return;
-        // Remembers whether a real fire was near (timer under 0.25) before zeroing the timer, so
-        // the Postfix can tell torch heat from a real fire.
-        __state = (float)NearFire.GetValue(__instance) >= 0.25f;
+        // Remembers the timer before zeroing it, so the Postfix can tell torch heat from a real
+        // fire (timer under 0.25) and put the timer back.
+        __state = (float)NearFire.GetValue(__instance);
         // A zero timer makes the game treat the player as beside a fire for this update.
         NearFire.SetValue(__instance, 0f);
     }
-    private static void Postfix(Player __instance, bool __state)
+    private static void Postfix(Player __instance, float __state)
     {
         // Only resting granted by the faked fire is removed; a real fire keeps it.
-        if (!__state) return;
+        if (__state < 0.25f) return;
+        NearFire.SetValue(__instance, __state);
         var se = __instance.GetSEMan();
         if (se != null && se.HaveStatusEffect(SEMan.s_statusEffectResting))
             se.RemoveStatusEffect(SEMan.s_statusEffectResting, true);

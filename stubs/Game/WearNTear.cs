@@ -1,4 +1,5 @@
-// Stand-in for the game's building parts: a piece's name, and the health (WearNTear) that hits wear down until it breaks.
+// Stand-in for the game's building parts: a piece's name, and the health (WearNTear) that hits wear down until it breaks (each hit
+// printed as a [Hit] line, as the game shows the piece's health when hit).
 using UnityEngine;
 
 public class Piece : MonoBehaviour
@@ -14,6 +15,7 @@ public class WearNTear : MonoBehaviour
     {
         if (hit == null || m_health <= 0f) return;
         m_health -= hit.m_damage.GetTotalDamage();
+        System.Console.WriteLine("[Hit] " + name + " health " + Mathf.CeilToInt(m_health));
         if (m_health > 0f) return;
         ZNetView nview = GetComponent<ZNetView>();
         if (nview != null) nview.Destroy();

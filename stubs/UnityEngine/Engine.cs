@@ -1,5 +1,6 @@
 // Stand-in for the engine (UnityEngine): the frame runner (host-facing, not an engine API), Time and Input.
-// Engine.Frame() runs one frame as the engine does: Start of new behaviours, FixedUpdate, the physics step, Update,
+// Engine.Frame() runs one frame as the engine does: Start of new behaviours, FixedUpdate, the physics step and its
+// OnCollisionEnter messages, Update,
 // particles, coroutines, LateUpdate, then the due destroys; Time advances by a fixed 0.02 s a frame.
 using System;
 using System.Collections;
@@ -36,6 +37,7 @@ namespace UnityEngine
                 }
             Each(all, "FixedUpdate");
             foreach (Component c in all) if (c.Live) c.OnFixedStep(Dt);
+            Physics.Contacts();
             Each(all, "Update");
             foreach (Component c in all) if (c.Live) c.OnFrame(Dt);
             foreach (Component c in all)
@@ -55,22 +57,22 @@ namespace UnityEngine
                 if (c is MonoBehaviour b && b.started && b.enabled && b.Live) Call(b, message);
         }
 
-        internal static MethodInfo Message(Type type, string name)
+        internal static MethodInfo Message(Type type, string name, Type arg = null)
         {
             if (!Messages.TryGetValue(type, out var byName)) Messages[type] = byName = new Dictionary<string, MethodInfo>();
             if (byName.TryGetValue(name, out MethodInfo m)) return m;
             for (Type t = type; m == null && t != null && t != typeof(Object); t = t.BaseType)
                 m = t.GetMethod(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly,
-                    null, Type.EmptyTypes, null);
+                    null, arg == null ? Type.EmptyTypes : new[] { arg }, null);
             return byName[name] = m;
         }
 
         // Calls a message method if the object's type has one; an exception is logged, as the engine does.
-        internal static void Call(Object o, string message)
+        internal static void Call(Object o, string message, object arg = null)
         {
-            MethodInfo m = Message(o.GetType(), message);
+            MethodInfo m = Message(o.GetType(), message, arg?.GetType());
             if (m == null) return;
-            try { m.Invoke(o, null); }
+            try { m.Invoke(o, arg == null ? null : new[] { arg }); }
             catch (TargetInvocationException e) { Log(e.InnerException); }
         }
 

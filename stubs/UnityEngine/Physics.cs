@@ -1,5 +1,5 @@
-// Stand-in for the engine (UnityEngine): colliders (box bounds only, no physics engine), raycasts and overlaps against
-// collider bounds, rigidbodies that move by their velocity each fixed step (no gravity: nothing to land on), layers.
+// Stand-in for the engine (UnityEngine): colliders (box bounds only, no physics engine), raycasts, overlaps and
+// contacts (OnCollisionEnter) against collider bounds, rigidbodies that move by their velocity each fixed step (no gravity: nothing to land on), layers.
 using System;
 using System.Collections.Generic;
 
@@ -72,7 +72,7 @@ namespace UnityEngine
         public Vector3 point { get; }
     }
 
-    // Made by whoever reports a contact (there is no physics engine to find one).
+    // Made by Physics.Contacts when two colliders start to touch.
     public class Collision
     {
         private readonly ContactPoint[] _contacts;
@@ -117,6 +117,45 @@ namespace UnityEngine
         }
 
         public static bool GetIgnoreCollision(Collider collider1, Collider collider2) => Ignored.Contains(Pair(collider1, collider2));
+
+        private static HashSet<(int, int)> _touching = new HashSet<(int, int)>();
+
+        // After each physics step: OnCollisionEnter(Collision) to the behaviours of a rigidbody's object for each of its
+        // solid colliders whose bounds start to overlap another solid collider's (nothing is pushed apart). Only objects
+        // with a behaviour that takes the message are checked.
+        internal static void Contacts()
+        {
+            var now = new HashSet<(int, int)>();
+            Collider[] solid = null;
+            foreach (Component c in Engine.Components.ToArray())
+            {
+                if (!(c is Rigidbody rb) || !rb.Live) continue;
+                bool listens = false;
+                foreach (MonoBehaviour b in rb.GetComponents<MonoBehaviour>())
+                    listens |= b.enabled && Engine.Message(b.GetType(), "OnCollisionEnter", typeof(Collision)) != null;
+                if (!listens) continue;
+                solid ??= new List<Collider>(Candidates(~0, QueryTriggerInteraction.Ignore)).ToArray();
+                foreach (Collider own in rb.GetComponentsInChildren<Collider>())
+                {
+                    if (!own.enabled || own.isTrigger || own.GetComponentInParent<Rigidbody>() != rb) continue;
+                    Bounds ob = own.bounds;
+                    foreach (Collider other in solid)
+                    {
+                        if (other.GetComponentInParent<Rigidbody>() == rb || GetIgnoreCollision(own, other) || !ob.Intersects(other.bounds)) continue;
+                        var key = (own.GetInstanceID(), other.GetInstanceID());
+                        now.Add(key);
+                        if (_touching.Contains(key)) continue;
+                        Rigidbody orb = other.GetComponentInParent<Rigidbody>();
+                        Bounds cb = other.bounds;
+                        var hit = new Collision(other, rb.velocity - (orb != null ? orb.velocity : Vector3.zero),
+                            new ContactPoint((Vector3.Max(ob.min, cb.min) + Vector3.Min(ob.max, cb.max)) * 0.5f));
+                        foreach (MonoBehaviour b in rb.GetComponents<MonoBehaviour>())
+                            if (b.enabled) Engine.Call(b, "OnCollisionEnter", hit);
+                    }
+                }
+            }
+            _touching = now;
+        }
 
         // Enabled colliders of live objects on a layer in the mask.
         private static IEnumerable<Collider> Candidates(int layerMask, QueryTriggerInteraction q)

@@ -78,6 +78,22 @@ namespace ValheimSeasons.Tests
             Assert.Equal(1f, Wear(), 0.1f);
         }
 
+        [Fact]
+        public void TorchUnderARoofWarmsButOnlyARealFireGivesResting()
+        {
+            Begin("winter");
+            TestHost.Type("goto 30 0");
+            TestHost.Type("use Torch", 1f);
+            Assert.True(Has("CampFire"));
+            Assert.False(Has("Resting"));
+            var fire = new UnityEngine.GameObject("fire").AddComponent<global::EffectArea>();
+            fire.m_type = global::EffectArea.Type.Fire;
+            fire.transform.position = P.transform.position;
+            TestHost.Type("wait 1");
+            Assert.True(Has("Resting"));
+            UnityEngine.Object.Destroy(fire.gameObject);
+        }
+
         private static float Wear()
         {
             float before = P.m_rightItem.m_durability;

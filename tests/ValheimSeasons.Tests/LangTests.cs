@@ -14,6 +14,8 @@ namespace ValheimSeasons.Tests
             {
                 global::Localization.SetLanguage("Portuguese_Brazilian");
                 Assert.Contains("Primavera, dia 1", TestHost.Type("season info"));
+                // The season's effect the player holds takes the new name too.
+                Assert.Equal("Primavera", global::Player.m_localPlayer.GetSEMan().GetStatusEffect(SeasonEffects.Hash(Season.Spring)).m_name);
                 Assert.Contains("## Quantos dias de jogo dura cada estação", File.ReadAllText(Plugin.Cfg.ConfigFilePath));
             }
             finally { global::Localization.SetLanguage("English"); }

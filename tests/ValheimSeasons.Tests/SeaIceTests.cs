@@ -14,11 +14,11 @@ namespace ValheimSeasons.Tests
 
         private static ConfigEntryBase Entry(string key) => Plugin.Cfg[Plugin.Cfg.Keys.First(d => d.Key == key)];
 
-        // The player stands south of the floe, a metre to its east; the ship comes 3 m ahead and sails north into it.
-        private static WearNTear SailInto(Floe f, string speed)
+        // The player stands `back` m south of the floe, a metre to its east; the ship comes 3 m ahead and sails north into it.
+        private static WearNTear SailInto(Floe f, string speed, float back = 15f)
         {
             Vector3 p = f.transform.position;
-            TestHost.Type($"goto {p.x + 1f} {p.z - 15f}", 0f);
+            TestHost.Type($"goto {p.x + 1f} {p.z - back}", 0f);
             TestHost.Type("spawn Karve", 0f);
             TestHost.Type("ship " + speed, 10f);
             return Object.FindObjectsByType<Ship>(FindObjectsSortMode.None)
@@ -72,6 +72,19 @@ namespace ValheimSeasons.Tests
             TestHost.Type("wait 240");
             Assert.False(small[0].Broken);
             Assert.True(Look(small[0]).enabled);
+        }
+
+        [Fact]
+        public void ShipHittingAnIcebergLosesHullOnceAndAScrapeDoesNothing()
+        {
+            TestHost.NewWorld();
+            TestHost.Type("devcommands");
+            TestHost.Type("season set winter");
+            Floe berg = Floes().First(f => f.Berg);
+            // The berg's bounds reach 12.4 m from its centre, so both ships start clear of it.
+            // IceFloeShipDamage 12 per m/s above 0.5: (4 - 0.5) * 12.
+            Assert.Equal(958f, SailInto(berg, "4", 30f).m_health, 1);
+            Assert.Equal(1000f, SailInto(berg, "0.5", 21f).m_health);
         }
 
         [Fact]

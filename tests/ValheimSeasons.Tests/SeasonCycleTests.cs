@@ -21,6 +21,7 @@ namespace ValheimSeasons.Tests
             TestHost.Type("skiptime 12600");
             Assert.Contains("[Center] The days grow warmer", global::MessageHud.Shown);
             Assert.Contains("Spring, day 8\nSummer in 1h 20min\nTurning to Summer: stage 1 of 6.", TestHost.Type("season info"));
+            Assert.Equal("Summer in 1h 20min", global::Player.m_localPlayer.GetSEMan().GetStatusEffect(SeasonEffects.Hash(Season.Spring)).m_tooltip);
             TestHost.Type("skiptime 1800");
             Assert.Contains("stage 3 of 6", TestHost.Type("season info"));
             TestHost.Type("skiptime 3600");

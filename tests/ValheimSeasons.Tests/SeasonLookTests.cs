@@ -83,6 +83,8 @@ namespace ValheimSeasons.Tests
                 Assert.True(TestHost.Mat("beech_leaf").mainTexture.name.ToLowerInvariant().EndsWith("_fall"));
                 Assert.Same(grey, greyLeaf.mainTexture);
                 Assert.Same(green, wall.mainTexture);
+                // The one mossy rock material counts once.
+                Assert.Contains("1 pedra(s) com musgo trocado", log.ToString());
                 Assert.Equal(Color.white, wall.color);
             }
             finally
@@ -91,6 +93,21 @@ namespace ValheimSeasons.Tests
                 Plugin.Materials.Value = list;
                 UnityEngine.Object.Destroy(greyLeaf);
             }
+        }
+
+        [Fact]
+        public void AfterATimeSkipTheNewStageComesByDayButAnOrdinaryOneWaitsForNight()
+        {
+            TestHost.NewWorld();
+            TestHost.Type("devcommands");
+            TestHost.Type("tod 0.5");
+            TestHost.Type("skiptime 12600", 6f);
+            Assert.Equal(2, SeasonPhase.WantedVegStage);
+            // Back to stage 1 at once, then a step of under 120 s into stage 2 by day waits.
+            TestHost.Type("tod 0.45", 6f);
+            Assert.Equal(1, SeasonPhase.WantedVegStage);
+            TestHost.Type("skiptime 100", 6f);
+            Assert.Equal(1, SeasonPhase.WantedVegStage);
         }
 
         [Fact]
