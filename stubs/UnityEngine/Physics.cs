@@ -1,5 +1,6 @@
 // Stand-in for the engine (UnityEngine): colliders (box bounds only, no physics engine), raycasts, overlaps and
-// contacts (OnCollisionEnter) against collider bounds, rigidbodies that move by their velocity each fixed step (no gravity: nothing to land on), layers.
+// contacts (OnCollisionEnter) against collider bounds, rigidbodies that move by their velocity each fixed step
+// (no gravity: nothing to land on), layers.
 using System;
 using System.Collections.Generic;
 
@@ -141,12 +142,12 @@ namespace UnityEngine
                     Bounds ob = own.bounds;
                     foreach (Collider other in solid)
                     {
-                        if (other.GetComponentInParent<Rigidbody>() == rb || GetIgnoreCollision(own, other) || !ob.Intersects(other.bounds)) continue;
+                        Rigidbody orb = other.GetComponentInParent<Rigidbody>();
+                        Bounds cb = other.bounds;
+                        if (orb == rb || GetIgnoreCollision(own, other) || !ob.Intersects(cb)) continue;
                         var key = (own.GetInstanceID(), other.GetInstanceID());
                         now.Add(key);
                         if (_touching.Contains(key)) continue;
-                        Rigidbody orb = other.GetComponentInParent<Rigidbody>();
-                        Bounds cb = other.bounds;
                         var hit = new Collision(other, rb.velocity - (orb != null ? orb.velocity : Vector3.zero),
                             new ContactPoint((Vector3.Max(ob.min, cb.min) + Vector3.Min(ob.max, cb.max)) * 0.5f));
                         foreach (MonoBehaviour b in rb.GetComponents<MonoBehaviour>())
