@@ -137,7 +137,9 @@ internal static class CropCalendar
         }
         if (p0 > 0)
         {
-            double dur = now - new TimeSpan(p0).TotalSeconds;
+            // The pause ends with winter, so spring days that pass while the area is unloaded
+            // still count as growth.
+            double dur = WinterEndSeconds(now) - new TimeSpan(p0).TotalSeconds;
             // Shifting plant time forward by the paused span makes the plant resume where it
             // stopped, e.g. 3,600 s of winter moves it 3,600 s later.
             if (dur > 0) zdo.Set(timeKey, t + TimeSpan.FromSeconds(dur).Ticks);
@@ -158,6 +160,17 @@ internal static class CropCalendar
         // Falls back to now when the computed start is not in the past, which effectively pauses
         // from this moment.
         return start > 0 && start < now ? start : now;
+    }
+
+    /// <summary>Fim do último inverno (início da primavera seguinte) em segundos de jogo, ou now se desconhecido.</summary>
+    static double WinterEndSeconds(double now)
+    {
+        if (!SeasonClient.HasState || SeasonClient.State.Forced || SeasonClient.State.Season == Season.Winter || EnvMan.instance == null) return now;
+        int diasSeason = Math.Max(1, SeasonClient.Rules.DaysPerSeason);
+        // The current season's first day, one season back for each season since spring.
+        double springStartDay = SeasonClient.State.Day - (diasSeason - 1 - SeasonClient.State.DaysLeft) - (int)SeasonClient.State.Season * diasSeason;
+        double end = springStartDay * Math.Max(1, EnvMan.instance.m_dayLengthSec);
+        return end > 0 && end < now ? end : now;
     }
 
     internal static void Reset() { }

@@ -115,7 +115,7 @@ static class SeasonPainter
         string tp = ColorUtility.ToHtmlStringRGB(tint);
         // The key rounds t to whole percent, so steps like 0.503 and 0.507 share one texture. This
         // limits a season change to at most about 100 distinct blends per texture.
-        string key = original.name + "@mix" + a + ">" + b + "@" + Mathf.RoundToInt(t * 100f) + "@" + kind + "@" + tp;
+        string key = original.name + "@mix" + a + ">" + b + "@" + Mathf.RoundToInt(t * 100f) + "@" + kind + "@" + tp + NameTag(materialName);
         Texture2D mem;
         if (_generated.TryGetValue(key, out mem) && mem != null) { tex = mem; return Status.Ready; }
         if (_skip.Contains(key)) return Status.Skip;
@@ -455,16 +455,16 @@ static class SeasonPainter
         if (season == Season.Winter && kind == SurfaceKind.Grass && Plugin.WinterHideGrass.Value) return Status.Skip;
         if (kind == SurfaceKind.Moss && season == Season.Winter) return Status.Skip;
         string tintTag = ColorUtility.ToHtmlStringRGB(tint);
-        // The in-memory key holds texture, season, kind and tint but not the settings. Changing
-        // settings requires ReleaseAll, which InvalidateAndRefresh performs. The disk path below
-        // adds SettingsHash for that reason.
-        string key = original.name + "@" + season + "@" + kind + "@" + tintTag;
+        // The in-memory key holds texture, season, kind, tint and the flags taken from the material
+        // name, but not the settings. Changing settings requires ReleaseAll, which
+        // InvalidateAndRefresh performs. The disk path below adds SettingsHash for that reason.
+        string key = original.name + "@" + season + "@" + kind + "@" + tintTag + NameTag(materialName);
         Texture2D mem;
         if (_generated.TryGetValue(key, out mem) && mem != null) { tex = mem; return Status.Ready; }
         if (_skip.Contains(key)) return Status.Skip;
         if (_pending.TryGetValue(key, out req)) return Status.Pending;
 
-        string diskPath = Path.Combine(CacheFolder, Sanitize(original.name) + "_" + season + "_" + tintTag + "_" + SettingsHash(kind) + ".gsc");
+        string diskPath = Path.Combine(CacheFolder, Sanitize(original.name) + "_" + season + "_" + tintTag + NameTag(materialName) + "_" + SettingsHash(kind) + ".gsc");
         string skipPath = diskPath + ".skip";
         bool useDisk = Plugin.CacheToDisk.Value;
         if (useDisk && File.Exists(skipPath)) { _skip.Add(key); return Status.Skip; }
@@ -890,6 +890,11 @@ static class SeasonPainter
         n = n.ToLowerInvariant(); if (n.StartsWith("veg:")) n = n.Substring(4);
         return n.Contains("bush") || n.Contains("shrub") || n.Contains("cloudberry") || n.Contains("vines");
     }
+
+    // The painting flags that Request takes from a material's name, one letter each.
+    private static string NameTag(string m)
+        => (m.ToLowerInvariant().Contains("swamp") ? "s" : "") + (IsPlainsName(m) ? "p" : "") + (IsBushName(m) ? "b" : "")
+           + (IsBerryName(m) ? "r" : "") + (m.StartsWith("veg:") || m.StartsWith("rock:") ? "v" : "");
 
     internal static bool IsPlainsName(string n)
     {

@@ -64,10 +64,10 @@ internal static class SwampSummer
         ParticleKit.Keep(_mist, on && brume ? ParticleKit.Scale(6, f) : 0, pos, 35f, SpotLow, MakeMist, 2);
         // Leaving the swamp zeroes the on timer, so the 8 s count restarts on return.
         if (!on) { _onTime = 0f; return; }
-        // Counts in 1 s steps; after 8 ticks in the swamp it logs once per session if no dragonfly
-        // spot was found. _logged is never cleared.
+        // Counts in 1 s steps; after 8 ticks in the swamp it logs once per session if neither
+        // dragonflies nor gnats found a spot (dragonflies stay away at night). _logged is never cleared.
         if (!_logged && (_onTime += 1f) >= 8f) { _logged = true;
-            if (_dragon.Count == 0) Plugin.Log.LogInfo("Verão no Pântano: sem água rasa perto do jogador pra libélulas/mosquitos.");
+            if (_dragon.Count == 0 && _mosq.Count == 0) Plugin.Log.LogInfo("Verão no Pântano: sem água rasa perto do jogador pra libélulas/mosquitos.");
         }
     }
 

@@ -171,7 +171,8 @@ internal static class WolfPacks
     internal static string Spawn(Player p, bool force)
     {
         var r   = Mech.R;
-        int max = Mathf.Max(1, r.PackMax);
+        // As in Apply, max is raised to at least the minimum, so PackMin 6 and PackMax 4 give 6-6.
+        int max = Mathf.Max(Mathf.Max(1, r.PackMin), r.PackMax);
         // force skips only the crowd limit; prefab, spot and biome checks still apply.
         if (!force && WolvesNear(p.transform.position, 80f) >= max)
         { Debug("too many wolves nearby"); return Lang.T("wolves.too_many", "too many wolves nearby already"); }

@@ -83,6 +83,12 @@ namespace ValheimSeasons.Tests
             Assert.InRange(Wolves().Count - before, 3, 5);
             Vector3 at = Player.m_localPlayer.transform.position;
             Assert.All(Wolves(), w => Assert.InRange((w.transform.position - at).magnitude, 0f, 60f));
+            // A minimum above the maximum gives a pack of the minimum, as the spawner's own entry does.
+            before = Wolves().Count;
+            Mech.R.PackMin = 6; Mech.R.PackMax = 4;
+            try { Assert.Contains("pack of", TestHost.Type("season wolves")); }
+            finally { Mech.R.PackMin = 3; Mech.R.PackMax = 5; }
+            Assert.Equal(6, Wolves().Count - before);
             TestHost.Type("season test spring");
             Assert.False(Entry(WolfPacks.SpawnName).m_enabled);
         }

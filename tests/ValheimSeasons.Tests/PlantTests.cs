@@ -40,20 +40,26 @@ namespace ValheimSeasons.Tests
             TestHost.Type("skiptime 52060");
             TestHost.Type("place sapling_carrot");
             global::Plant crop = Near<global::Plant>("sapling_carrot");
+            TestHost.Type("place sapling_carrot");
+            global::Plant unloaded = System.Array.Find(Object.FindObjectsByType<global::Plant>(FindObjectsSortMode.None), p => p.name.StartsWith("sapling_carrot") && p != crop);
             TestHost.Type("skiptime 1500");
             TestHost.Type("skiptime 5000");
             Assert.True(crop);
             Assert.Contains("Frozen: nothing grows in winter", crop.GetHoverText());
+            // This one's area is unloaded from winter until well into spring.
+            unloaded.gameObject.SetActive(false);
             TestHost.Type("place sapling_carrot");
             Assert.Contains("[Center] The ground is frozen: you can't plant in winter", global::MessageHud.Shown);
             Assert.Single(Object.FindObjectsByType<global::Plant>(FindObjectsSortMode.None), p => p.name.StartsWith("sapling_carrot"));
             TestHost.Type("skiptime 13000");
             TestHost.Type("wait 10");
             Assert.Contains("Spring, day 41", TestHost.Type("season info"));
-            // Fall gave it about 1400 of its 2800 s.
-            TestHost.Type("skiptime 1300");
+            // Fall gave it about 1400 of its 2800 s; spring began about 150 s ago.
+            TestHost.Type("skiptime 1100");
             Assert.True(crop);
+            unloaded.gameObject.SetActive(true);
             TestHost.Type("skiptime 200");
+            Assert.False(unloaded);
             Assert.False(crop);
         }
 
