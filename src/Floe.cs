@@ -3,7 +3,7 @@ using UnityEngine;
 
 namespace ValheimSeasons;
 
-// Doc §H: bloco de gelo que:
+// bloco de gelo que:
 //  (a) segue a superfície da água (procedural OU cascata dedicada),
 //  (b) é empurrado pelo navio que bate nele,
 //  (c) quebra (some) e volta depois de um tempo.

@@ -3,7 +3,7 @@ using UnityEngine;
 
 namespace ValheimSeasons;
 
-// Doc §H: rede dos blocos de gelo. Quebra é um evento único mandado a todos; empurrão é
+// rede dos blocos de gelo. Quebra é um evento único mandado a todos; empurrão é
 // acumulado e mandado em rajada a cada 0,25 s só pros jogadores perto.
 // O efeito de empurrar é contínuo (decai), então receber com 250 ms de atraso passa batido.
 internal static class FloeNet

@@ -25,7 +25,7 @@ internal static class WaterVolume_Awake_Patch
     }
 }
 
-// Doc §H: cada navio criado passa pelo FrozenWater (gancho de impacto com o gelo).
+// cada navio criado passa pelo FrozenWater (gancho de impacto com o gelo).
 [HarmonyPatch]
 internal static class Ship_Awake_Patch
 {

@@ -3,7 +3,7 @@ using UnityEngine;
 
 namespace ValheimSeasons;
 
-// Doc §H: o navio empurra o gelo, toma dano quando bate rápido e quebra o bloco quando bate forte.
+// o navio empurra o gelo, toma dano quando bate rápido e quebra o bloco quando bate forte.
 // A colisão de malha com o gelo não é confiável, então o bloco é empurrado antes do casco encostar,
 // olhando a linha central do navio.
 // Só o dono do navio faz isso; os empurrões e quebras vão pela rede (FloeNet).
