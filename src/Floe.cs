@@ -77,7 +77,7 @@ internal class Floe : MonoBehaviour
     // local = false quando a quebra veio da rede (não reenvia).
     private bool _broken;
     private float _brokenUntil;
-    private const float RegrowSeconds = 240f;
+    internal const float RegrowSeconds = 240f;
 
     private static GameObject _sfx;
     private static bool _sfxLooked;

@@ -138,7 +138,7 @@ internal static class FloeNet
     private static void OnBreak(long sender, Vector3 home)
     {
         // This duration must match Floe.RegrowSeconds.
-        MarkBroken(KeyOf(home), 240f);
+        MarkBroken(KeyOf(home), Floe.RegrowSeconds);
         if (FromMe(sender) || Plugin.Headless) return;
         Find(home)?.Break(false);
     }

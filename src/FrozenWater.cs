@@ -348,7 +348,7 @@ namespace ValheimSeasons
             mc.convex = true;
             // Only floes under 6 m radius go into the list that ship colliders ignore. Ships pass
             // through small floes and hit the large ones.
-            if (radius < 6f) _colliders.Add(mc);
+            if (radius < Floe.BergRadius) _colliders.Add(mc);
 
             if (!Plugin.Headless)
             {
@@ -604,7 +604,7 @@ namespace ValheimSeasons
             rb.interpolation = RigidbodyInterpolation.Interpolate;
             // This uses the same 6 m rule as generated floes, applied to the scaled template
             // radius. Every collider in the copy is added.
-            if (t.Radius * scale < 6f)
+            if (t.Radius * scale < Floe.BergRadius)
                 foreach (Collider c in go.GetComponentsInChildren<Collider>(true)) _colliders.Add(c);
 
             var floe = go.AddComponent<Floe>();

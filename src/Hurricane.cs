@@ -418,7 +418,7 @@ namespace ValheimSeasons
                 if (!s.Active) { sb.Append("\n" + Lang.F("hurricane.calm", "  #{0}: calm right now", i + 1)); continue; }
                 Vector3 d = s.Pos - p.transform.position; d.y = 0;
                 // Atan2(x, z) measures from +z clockwise in degrees, so 0 is N and 90 is E.
-                float brg = Mathf.Atan2(d.x, d.z) * 57.29578f;
+                float brg = Mathf.Atan2(d.x, d.z) * Mathf.Rad2Deg;
                 string[] dirs = Lang.T("hurricane.dirs", "N,NE,E,SE,S,SW,W,NW").Split(',');
                 // A translation that does not give exactly eight names falls back to English.
                 if (dirs.Length != 8) dirs = new[] { "N", "NE", "E", "SE", "S", "SW", "W", "NW" };
