@@ -555,7 +555,7 @@ namespace ValheimSeasons
             var shape = ps.shape;
             shape.shapeType = ParticleSystemShapeType.Circle;
             shape.radius = radius;
-            shape.rotation = new Vector3(PullRadius, 0, 0);
+            shape.rotation = new Vector3(90f, 0, 0);
         }
 
         static void Grow(ParticleSystem ps, float from, float to)
