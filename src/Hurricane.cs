@@ -54,7 +54,7 @@ namespace ValheimSeasons
         {
             public bool Active;
             public Vector3 Pos, Dir;
-            public float Speed, Age, Life, Land;
+            public float Speed, Age, Life, SeaAhead;
         }
 
         // Per eye-cycle: when it starts, where it spawns, where it goes.
@@ -180,7 +180,7 @@ namespace ValheimSeasons
 
         // Swell in, fade out, weaken toward land.
         static float Strength(Slot s) =>
-            Mathf.Clamp01(s.Age / 40f) * Mathf.Clamp01((s.Life - s.Age) / 30f) * s.Land;
+            Mathf.Clamp01(s.Age / 40f) * Mathf.Clamp01((s.Life - s.Age) / 30f) * s.SeaAhead;
 
         // Fewer particles for distant storms.
         static float Lod(float d) { return d < 450f ? 1f : d < 900f ? 0.55f : 0.3f; }
@@ -218,16 +218,16 @@ namespace ValheimSeasons
             // The position is pinned to water level, so the eye never follows terrain height.
             s.Pos.y = ParticleKit.WaterLevel;
 
-            int land = 0;
+            int sea = 0;
             // Samples the track at 0, 30, 60, 90 and 120 m ahead; each open-sea sample adds 0.2 to
-            // Land.
+            // SeaAhead.
             for (int j = 0; j < 5; j++)
-                if (OpenSea(s.Pos + s.Dir * (j * 30f), 0)) land++;
-            s.Land = land / 5f;
+                if (OpenSea(s.Pos + s.Dir * (j * 30f), 0)) sea++;
+            s.SeaAhead = sea / 5f;
             // Once no sample is sea, the cycle is marked dead. This is checked before Active, so a
             // storm that reaches land ends for good.
-            if (s.Land <= 0) _deadCycle[i] = cycle;
-            s.Active = s.Land > 0 && _deadCycle[i] != cycle;
+            if (s.SeaAhead <= 0) _deadCycle[i] = cycle;
+            s.Active = s.SeaAhead > 0 && _deadCycle[i] != cycle;
             return s;
         }
 
