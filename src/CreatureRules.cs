@@ -256,7 +256,7 @@ internal static class CreatureSeasons
 [HarmonyPatch]
 internal static class Character_Damage_Season_Patch
 {
-    static System.Reflection.MethodBase TargetMethod()
+    static MethodBase TargetMethod()
         => AccessTools.Method(typeof(Character), "Damage", new[] { typeof(HitData) });
     static bool Prepare() => TargetMethod() != null;
 
@@ -281,7 +281,7 @@ internal static class Character_Damage_Season_Patch
 [HarmonyPatch]
 internal static class CharacterDrop_GenerateDropList_Patch
 {
-    static System.Reflection.MethodBase TargetMethod()
+    static MethodBase TargetMethod()
         => AccessTools.Method(typeof(CharacterDrop), "GenerateDropList");
     static bool Prepare() => TargetMethod() != null;
 

@@ -195,7 +195,7 @@ internal static class CropCalendar
 [HarmonyPatch]
 internal static class Plant_SUpdate_Patch
 {
-    static System.Reflection.MethodBase TargetMethod()
+    static MethodBase TargetMethod()
         => AccessTools.Method(typeof(Plant), "SUpdate");
     static bool Prepare() => TargetMethod() != null;
 
@@ -211,12 +211,12 @@ internal static class Plant_SUpdate_Patch
         return false;
     }
 
-    static HarmonyLib.AccessTools.FieldRef<Plant, float> UpdateTimeRef()
+    static AccessTools.FieldRef<Plant, float> UpdateTimeRef()
     {
-        try { return HarmonyLib.AccessTools.FieldRefAccess<Plant, float>("m_updateTime"); }
+        try { return AccessTools.FieldRefAccess<Plant, float>("m_updateTime"); }
         catch { return null; }
     }
-    static readonly HarmonyLib.AccessTools.FieldRef<Plant, float> UpdateTime = UpdateTimeRef();
+    static readonly AccessTools.FieldRef<Plant, float> UpdateTime = UpdateTimeRef();
 }
 
 // Não planta nada no inverno e avisa (bloqueio do lado do jogador local).
@@ -224,7 +224,7 @@ internal static class Plant_SUpdate_Patch
 internal static class Player_TryPlacePiece_Winter_Patch
 {
     static readonly FieldInfo Ghost = AccessTools.Field(typeof(Player), "m_placementGhost");
-    static System.Reflection.MethodBase TargetMethod()
+    static MethodBase TargetMethod()
         => AccessTools.Method(typeof(Player), "TryPlacePiece");
     static bool Prepare() => TargetMethod() != null;
 
@@ -245,7 +245,7 @@ internal static class Player_TryPlacePiece_Winter_Patch
 [HarmonyPatch]
 internal static class Plant_GetHoverText_Patch
 {
-    static System.Reflection.MethodBase TargetMethod()
+    static MethodBase TargetMethod()
         => AccessTools.Method(typeof(Plant), "GetHoverText");
     static bool Prepare() => TargetMethod() != null;
 

@@ -260,7 +260,7 @@ internal static class Survival
 [HarmonyPatch]
 internal static class Player_EatFood_Patch
 {
-    private static System.Reflection.MethodBase TargetMethod()
+    private static MethodBase TargetMethod()
         => AccessTools.Method(typeof(Player), "EatFood");
     /// <summary>
     /// The patch is skipped if EatFood does not exist.

@@ -104,7 +104,7 @@ internal static class Player_UpdateEnvStatusEffects_Patch
 {
     private static readonly FieldInfo NearFire =
         AccessTools.Field(typeof(Player), "m_nearFireTimer");
-    private static System.Reflection.MethodBase TargetMethod()
+    private static MethodBase TargetMethod()
         => AccessTools.Method(typeof(Player), "UpdateEnvStatusEffects");
     private static bool Prepare() => TargetMethod() != null && NearFire != null;
 
@@ -136,7 +136,7 @@ internal static class Player_UpdateEnvStatusEffects_Patch
 internal static class Humanoid_DrainEquipedItemDurability_Patch
 {
     // Humanoid declares it as "DrainEquipedItemDurability" (upstream typo).
-    private static System.Reflection.MethodBase TargetMethod()
+    private static MethodBase TargetMethod()
         => AccessTools.Method(typeof(Humanoid), "DrainEquipedItemDurability")
         ?? AccessTools.Method(typeof(Humanoid), "DrainEquippedItemDurability");   // defensive
     private static bool Prepare() => TargetMethod() != null;

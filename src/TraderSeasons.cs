@@ -337,8 +337,8 @@ namespace ValheimSeasons
     [HarmonyPatch]
     internal static class Trader_GetAvailableItems_Patch
     {
-        static System.Reflection.MethodBase TargetMethod() =>
-            HarmonyLib.AccessTools.Method(typeof(Trader), "GetAvailableItems");
+        static MethodBase TargetMethod() =>
+            AccessTools.Method(typeof(Trader), "GetAvailableItems");
         /// <summary>
         /// The patch is skipped if the method does not exist.
         /// </summary>
@@ -356,8 +356,8 @@ namespace ValheimSeasons
     [HarmonyPatch]
     internal static class Trader_Start_Patch
     {
-        static System.Reflection.MethodBase TargetMethod() =>
-            HarmonyLib.AccessTools.Method(typeof(Trader), "Start");
+        static MethodBase TargetMethod() =>
+            AccessTools.Method(typeof(Trader), "Start");
         static bool Prepare() => TargetMethod() != null;
         static void Postfix(Trader __instance) => TraderSeasons.OnTraderStart(__instance);
     }

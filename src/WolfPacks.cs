@@ -195,7 +195,7 @@ internal static class WolfPacks
             // into slopes.
             pos.y = Ground(pos) + 0.5f;
 
-            var go = UnityEngine.Object.Instantiate(prefab, pos, Quaternion.Euler(0f, Random.Range(0f, 360f), 0f));
+            var go = Object.Instantiate(prefab, pos, Quaternion.Euler(0f, Random.Range(0f, 360f), 0f));
             var ch = go.GetComponent<Character>();
             if (ch != null)
             {
