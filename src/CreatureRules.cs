@@ -37,13 +37,13 @@ internal static class CreatureSeasons
 
     internal static string Source(Season s)
     {
-        SeasonMechanics M = Mech.R;
+        SeasonMechanics r = Mech.R;
         switch (s)
         {
-            case Season.Spring: return M.CreatureSpring;
-            case Season.Summer: return M.CreatureSummer;
-            case Season.Fall:   return M.CreatureFall;
-            default:            return M.CreatureWinter;
+            case Season.Spring: return r.CreatureSpring;
+            case Season.Summer: return r.CreatureSummer;
+            case Season.Fall:   return r.CreatureFall;
+            default:            return r.CreatureWinter;
         }
     }
 

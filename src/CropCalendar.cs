@@ -83,11 +83,11 @@ internal static class CropCalendar
         if (p == null || !SeasonalAt(p.transform.position)) return 1f;
         State st = StateOf(p, out _);
         if (st == State.NotCrop) return SeasonClient.GrowMultiplier();
-        SeasonMechanics M = Mech.R;
-        float f = st == State.Good ? M.CropGoodSeason : st == State.Off ? M.CropOffSeason : 1f;
+        SeasonMechanics r = Mech.R;
+        float f = st == State.Good ? r.CropGoodSeason : st == State.Off ? r.CropOffSeason : 1f;
         // The early-spring bonus multiplies on top of the good or off factor. The result is
         // floored at 0.05 so growth never stops outside winter.
-        if (Mech.S == Season.Spring && PlantedEarlySpring(p)) f *= M.EarlySpringBonus;
+        if (Mech.S == Season.Spring && PlantedEarlySpring(p)) f *= r.EarlySpringBonus;
         return Mathf.Max(0.05f, f);
     }
 

@@ -56,13 +56,13 @@ namespace ValheimSeasons
 
         internal static string PriceRules(Season s)
         {
-            SeasonMechanics R = Mech.R;
-            switch (s) { case Season.Spring: return R.TraderPriceSpring; case Season.Summer: return R.TraderPriceSummer; case Season.Fall: return R.TraderPriceFall; default: return R.TraderPriceWinter; }
+            SeasonMechanics r = Mech.R;
+            switch (s) { case Season.Spring: return r.TraderPriceSpring; case Season.Summer: return r.TraderPriceSummer; case Season.Fall: return r.TraderPriceFall; default: return r.TraderPriceWinter; }
         }
         internal static string StockRules(Season s)
         {
-            SeasonMechanics R = Mech.R;
-            switch (s) { case Season.Spring: return R.TraderStockSpring; case Season.Summer: return R.TraderStockSummer; case Season.Fall: return R.TraderStockFall; default: return R.TraderStockWinter;}
+            SeasonMechanics r = Mech.R;
+            switch (s) { case Season.Spring: return r.TraderStockSpring; case Season.Summer: return r.TraderStockSummer; case Season.Fall: return r.TraderStockFall; default: return r.TraderStockWinter;}
         }
 
         /// <summary>multiplicador da primeira regra casada; 0 = item some.</summary>
