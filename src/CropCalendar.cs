@@ -104,11 +104,11 @@ internal static class CropCalendar
             double len = Math.Max(1, EnvMan.instance.m_dayLengthSec);
             // Plant time is stored in ticks; e.g. 1,800 s with a 1,200 s day gives day 1.
             int plantDay = (int)(new TimeSpan(t).TotalSeconds / len);
-            int diasSeason = Math.Max(1, SeasonClient.Rules.DaysPerSeason);
+            int daysPerSeason = Math.Max(1, SeasonClient.Rules.DaysPerSeason);
             // Works back to the first day of the current season: with 10 days per season, day 25
             // and 5 days left, start = 25 − (9 − 5) = 21.
-            int nextStart = SeasonClient.State.Day - (diasSeason - 1 - SeasonClient.State.DaysLeft);
-            return plantDay >= nextStart && plantDay < nextStart + Math.Max(1, Mech.R.EarlySpringDays);
+            int seasonStart = SeasonClient.State.Day - (daysPerSeason - 1 - SeasonClient.State.DaysLeft);
+            return plantDay >= seasonStart && plantDay < seasonStart + Math.Max(1, Mech.R.EarlySpringDays);
         }
         catch { return false; }
     }
@@ -127,23 +127,23 @@ internal static class CropCalendar
         if (t <= 0) return false;
         double now = ZNet.instance.GetTimeSeconds();
         double plantSec = new TimeSpan(t).TotalSeconds;
-        long p0 = zdo.GetLong(PauseKey, 0L);
+        long pausedAt = zdo.GetLong(PauseKey, 0L);
         if (StateOf(p, out _) == State.Winter)
         {
             // The pause is dated from winter's start, but never before the planting, so a sapling
             // planted mid-winter loses no growth time from before it existed.
-            if (p0 <= 0) { double start = WinterStartSeconds(now); if (start < plantSec) start = plantSec; zdo.Set(PauseKey, TimeSpan.FromSeconds(start).Ticks); }
+            if (pausedAt <= 0) { double start = WinterStartSeconds(now); if (start < plantSec) start = plantSec; zdo.Set(PauseKey, TimeSpan.FromSeconds(start).Ticks); }
             return true;
         }
-        if (p0 > 0)
+        if (pausedAt > 0)
         {
             // The pause ends with winter, so spring days that pass while the area is unloaded
             // still count as growth.
-            double dur = WinterEndSeconds(now) - new TimeSpan(p0).TotalSeconds;
+            double dur = WinterEndSeconds(now) - new TimeSpan(pausedAt).TotalSeconds;
             // Shifting plant time forward by the paused span makes the plant resume where it
             // stopped, e.g. 3,600 s of winter moves it 3,600 s later.
             if (dur > 0) zdo.Set(timeKey, t + TimeSpan.FromSeconds(dur).Ticks);
-            // -1 rather than 0 clears the mark; both fail the p0 > 0 test, so the next winter
+            // -1 rather than 0 clears the mark; both fail the pausedAt > 0 test, so the next winter
             // records a new start.
             zdo.Set(PauseKey, -1L);
         }
@@ -154,8 +154,8 @@ internal static class CropCalendar
     static double WinterStartSeconds(double now)
     {
         if (!SeasonClient.HasState || SeasonClient.State.Forced || SeasonClient.State.Season != Season.Winter || EnvMan.instance == null) return now;
-        int diasSeason = Math.Max(1, SeasonClient.Rules.DaysPerSeason);
-        double winterStartDay = SeasonClient.State.Day - (diasSeason - 1 - SeasonClient.State.DaysLeft);
+        int daysPerSeason = Math.Max(1, SeasonClient.Rules.DaysPerSeason);
+        double winterStartDay = SeasonClient.State.Day - (daysPerSeason - 1 - SeasonClient.State.DaysLeft);
         double start = winterStartDay * Math.Max(1, EnvMan.instance.m_dayLengthSec);
         // Falls back to now when the computed start is not in the past, which effectively pauses
         // from this moment.
@@ -166,9 +166,9 @@ internal static class CropCalendar
     static double WinterEndSeconds(double now)
     {
         if (!SeasonClient.HasState || SeasonClient.State.Forced || SeasonClient.State.Season == Season.Winter || EnvMan.instance == null) return now;
-        int diasSeason = Math.Max(1, SeasonClient.Rules.DaysPerSeason);
+        int daysPerSeason = Math.Max(1, SeasonClient.Rules.DaysPerSeason);
         // The current season's first day, one season back for each season since spring.
-        double springStartDay = SeasonClient.State.Day - (diasSeason - 1 - SeasonClient.State.DaysLeft) - (int)SeasonClient.State.Season * diasSeason;
+        double springStartDay = SeasonClient.State.Day - (daysPerSeason - 1 - SeasonClient.State.DaysLeft) - (int)SeasonClient.State.Season * daysPerSeason;
         double end = springStartDay * Math.Max(1, EnvMan.instance.m_dayLengthSec);
         return end > 0 && end < now ? end : now;
     }
