@@ -37,13 +37,13 @@ internal static class CreatureSeasons
 
     internal static string Source(Season s)
     {
-        SeasonMechanics M = Mech.R;
+        SeasonMechanics r = Mech.R;
         switch (s)
         {
-            case Season.Spring: return M.CreatureSpring;
-            case Season.Summer: return M.CreatureSummer;
-            case Season.Fall:   return M.CreatureFall;
-            default:            return M.CreatureWinter;
+            case Season.Spring: return r.CreatureSpring;
+            case Season.Summer: return r.CreatureSummer;
+            case Season.Fall:   return r.CreatureFall;
+            default:            return r.CreatureWinter;
         }
     }
 
@@ -256,7 +256,7 @@ internal static class CreatureSeasons
 [HarmonyPatch]
 internal static class Character_Damage_Season_Patch
 {
-    static System.Reflection.MethodBase TargetMethod()
+    static MethodBase TargetMethod()
         => AccessTools.Method(typeof(Character), "Damage", new[] { typeof(HitData) });
     static bool Prepare() => TargetMethod() != null;
 
@@ -281,7 +281,7 @@ internal static class Character_Damage_Season_Patch
 [HarmonyPatch]
 internal static class CharacterDrop_GenerateDropList_Patch
 {
-    static System.Reflection.MethodBase TargetMethod()
+    static MethodBase TargetMethod()
         => AccessTools.Method(typeof(CharacterDrop), "GenerateDropList");
     static bool Prepare() => TargetMethod() != null;
 
