@@ -131,7 +131,7 @@ namespace ValheimSeasons
         {
             // The instance is fetched on every call; when it changes, its original
             // values are saved afresh before scaling.
-            _mistFields ??= FieldNames();
+            _mistFields ??= FindFields();
             // Once the factor is back at 1 and the target is 1, nothing more is done. This skips
             // the reflection work while off-biome.
             if (target >= 1f && _mistFactor >= 1f) return;
@@ -155,7 +155,7 @@ namespace ValheimSeasons
             Apply(_mistFactor);
         }
 
-        private static FieldInfo[] FieldNames()
+        private static FieldInfo[] FindFields()
         {
             // The instance field is looked up here too, so it is resolved before Mist reads it.
             _instField = AccessTools.Field(typeof(ParticleMist), "m_instance");

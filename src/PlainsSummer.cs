@@ -357,12 +357,12 @@ namespace ValheimSeasons
                     ParticleKit.Seg(x, y, -0.05f, 0.02f, -0.45f, 0.38f),
                     ParticleKit.Seg(x, y, -0.45f, 0.38f, -0.6f, -0.25f));
                 float leg2 = ParticleKit.Seg(x, y, 0.35f, -0.08f, 0.4f, -0.35f);
-                float eye = ParticleKit.Seg(x, y, 0.66f, 0.12f, 0.95f, 0.45f);
+                float antenna = ParticleKit.Seg(x, y, 0.66f, 0.12f, 0.95f, 0.45f);
                 // Each part is turned into a steep alpha ramp and the brightest wins. The thorax
                 // and head ellipses use their unit-circle test; the legs and antenna use segment
                 // distance against their widths.
                 float body = Mathf.Max(Mathf.Max((1f - Mathf.Min(thorax, head)) * 5f,
-                    (0.06f - leg1) * 30f), Mathf.Max((0.04f - leg2) * 30f, (0.03f - eye) * 40f));
+                    (0.06f - leg1) * 30f), Mathf.Max((0.04f - leg2) * 30f, (0.03f - antenna) * 40f));
                 // Upper back half drawn at 0.75 brightness to suggest a shaded back.
                 float tone = y > 0.05f && x < 0.4f ? 0.75f : 1f; // back dimmer
                 return new Color(tone, tone, tone, Mathf.Clamp01(body));

@@ -304,9 +304,9 @@ internal static class SpringParticles
                 }
                 // The body is measured with signed dx so it stays unsqueezed in every frame while
                 // the wings narrow.
-                float leg = Mathf.Min(ParticleKit.Ell(dx, dy, 0f, 0.06f, 0.06f, 0.20f, 0f),  // corpo escuro
+                float body = Mathf.Min(ParticleKit.Ell(dx, dy, 0f, 0.06f, 0.06f, 0.20f, 0f),  // corpo escuro
                               Mathf.Min(ParticleKit.Ell(dx, dy, 0f, -0.30f, 0.045f, 0.30f, 0f), ParticleKit.Ell(dx, dy, 0f, 0.30f, 0.065f, 0.065f, 0f)));
-                if (leg < 1f) { alpha = Mathf.Max(alpha, Mathf.Min(1f, (1f - leg) * 5f)); thorax = true; }
+                if (body < 1f) { alpha = Mathf.Max(alpha, Mathf.Min(1f, (1f - body) * 5f)); thorax = true; }
                 for (int side = -1; side <= 1; side += 2) // antenas
                 {
                     float stalk = ParticleKit.Seg(dx, dy, side * 0.03f, 0.34f, side * 0.24f, 0.78f);

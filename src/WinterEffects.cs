@@ -9,7 +9,7 @@ internal static class WinterEffects
 {
     private static readonly List<GameObject> _sparkle = new();
     private static readonly List<GameObject> _treeSnow = new();
-    private static readonly List<GameObject> _biome = new();
+    private static readonly List<GameObject> _biomeExtras = new();
     /// <summary>
     /// Starts just under the 1s threshold so the first tick fires about 0.17s after start instead
     /// of waiting a full second.
@@ -17,7 +17,7 @@ internal static class WinterEffects
     private static float _timer = 0.83f;
     private static Material _birdMat;
     private static Material _flakeMat;
-    private static Heightmap.Biome _biomeFx;
+    private static Heightmap.Biome _extrasBiome;
     private const Heightmap.Biome Seasonal = Heightmap.Biome.Meadows | Heightmap.Biome.BlackForest | Heightmap.Biome.Swamp | Heightmap.Biome.Plains | Heightmap.Biome.Mistlands;
     /// <summary>
     /// Assigns _w as a side effect, so every read of _w must come after this property has been
@@ -167,7 +167,7 @@ internal static class WinterEffects
     {
         // On a biome change the old biome's emitters are retired before new ones spawn, so effects
         // never overlap.
-        if (b != _biomeFx) { ParticleKit.Retire(_biome); _biomeFx = b; }
+        if (b != _extrasBiome) { ParticleKit.Retire(_biomeExtras); _extrasBiome = b; }
         switch (b)
         {
             // Crows circle 20-30m up, by day only.
@@ -175,17 +175,17 @@ internal static class WinterEffects
             case Heightmap.Biome.BlackForest:
                 // Crows spawn 35-60m out across a 90m keep radius so the flock circles at a
                 // distance instead of overhead.
-                ParticleKit.Keep(_biome, night ? 0 : ParticleKit.Scale(2, _w), c, 90f, (Vector3 o, out Vector3 at) => ParticleKit.Land(o, 35f, 60f, b, out at), MakeCrows, 2);
+                ParticleKit.Keep(_biomeExtras, night ? 0 : ParticleKit.Scale(2, _w), c, 90f, (Vector3 o, out Vector3 at) => ParticleKit.Land(o, 35f, 60f, b, out at), MakeCrows, 2);
                 break;
             case Heightmap.Biome.Swamp:
-                ParticleKit.Keep(_biome, ParticleKit.Scale(5, _w), c, 35f, SpringParticles.SpotWater, p => SwampSummer.MakeMist(p, new Color(0.78f, 0.86f, 0.95f, 0.18f), new Color(0.88f, 0.93f, 1f, 0.26f)), 2);
+                ParticleKit.Keep(_biomeExtras, ParticleKit.Scale(5, _w), c, 35f, SpringParticles.SpotWater, p => SwampSummer.MakeMist(p, new Color(0.78f, 0.86f, 0.95f, 0.18f), new Color(0.88f, 0.93f, 1f, 0.26f)), 2);
                 break;
             case Heightmap.Biome.Mistlands:
-                ParticleKit.Keep(_biome, ParticleKit.Scale(5, _w), c, 35f, (Vector3 o, out Vector3 at) => ParticleKit.Land(o, 4f, 25f, Heightmap.Biome.Mistlands, out at), p => MistSummer.MakeSpores(p, new Color(0.6f, 0.85f, 1f), new Color(0.88f, 0.96f, 1f)), 2);
+                ParticleKit.Keep(_biomeExtras, ParticleKit.Scale(5, _w), c, 35f, (Vector3 o, out Vector3 at) => ParticleKit.Land(o, 4f, 25f, Heightmap.Biome.Mistlands, out at), p => MistSummer.MakeSpores(p, new Color(0.6f, 0.85f, 1f), new Color(0.88f, 0.96f, 1f)), 2);
                 break;
             default:
                 // A null factory with count 0 only trims what is left; nothing gets spawned.
-                ParticleKit.Keep(_biome, 0, c, 30f, NearSpot, null, 2);
+                ParticleKit.Keep(_biomeExtras, 0, c, 30f, NearSpot, null, 2);
                 break;
         }
     }
@@ -247,8 +247,8 @@ internal static class WinterEffects
 
     internal static void Reset()
     {
-        ParticleKit.Destroy(_sparkle); ParticleKit.Destroy(_treeSnow); ParticleKit.Destroy(_biome);
-        _biomeFx = 0;
+        ParticleKit.Destroy(_sparkle); ParticleKit.Destroy(_treeSnow); ParticleKit.Destroy(_biomeExtras);
+        _extrasBiome = 0;
         // Players are keys here, so the cache is dropped along with the world.
         _breathCache.Clear();
     }
