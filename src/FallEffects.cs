@@ -110,7 +110,7 @@ namespace ValheimSeasons
             var e = ps.emission;
             // At 1.6 a second with lives of 8 to 12 seconds, about 13 to 19 leaves are alive at
             // once, under the cap of 24.
-            e.rateOverTime = (ParticleSystem.MinMaxCurve)1.6f;
+            e.rateOverTime = 1.6f;
             ParticleKit.Box(ps, new Vector3(10f, 3f, 10f), 7f);
             // Falling leaves drift with only 15 percent of the wind, plus or minus 0.2 on each
             // side, so they mostly sink straight down.
@@ -147,7 +147,7 @@ namespace ValheimSeasons
             var e = ps.emission;
             // No steady emission; each gust is one burst of 12 to 20 leaves, fired 0 to 4 seconds
             // after spawn.
-            e.rateOverTime = (ParticleSystem.MinMaxCurve)0f;
+            e.rateOverTime = 0f;
             e.SetBursts(new[] { new ParticleSystem.Burst(UnityEngine.Random.Range(0f, 4f), 12, 20, 1, 0.1f) });
             ParticleKit.Box(ps, new Vector3(5f, 0.2f, 5f), 0.2f);
             Vector3 w = ParticleKit.Wind();

@@ -101,7 +101,7 @@ namespace ValheimSeasons
             // One burst per cycle at a random time between 0 and 4 s, so gusts do not puff
             // together. Each burst emits 18–26 particles, spread over 0.12 s intervals.
             emission.SetBursts(new[] { new ParticleSystem.Burst(UnityEngine.Random.Range(0f, 4f),
-                (short)18, (short)26, 1, 0.12f) });
+                18, 26, 1, 0.12f) });
             ParticleKit.Box(ps, new Vector3(6f, 0.3f, 6f), 0.4f);
             Vector3 wind = ParticleKit.Wind();
             var vel = ps.velocityOverLifetime;

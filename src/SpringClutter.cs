@@ -79,7 +79,7 @@ namespace ValheimSeasons
             // Density is clamped to 1 to 4. Example: an amount of 30 at 2.5 gives 75.
             float density = Mathf.Clamp(Plugin.SpringFlowerDensity.Value, 1f, 4f);
             // Nothing to do with no extra biomes and no real boost.
-            if (cs.m_clutter == null || ((int)extra == 0 && density <= 1.01f)) return;
+            if (cs.m_clutter == null || (extra == 0 && density <= 1.01f)) return;
 
             var names = new List<string>();
             var all = new List<string>();

@@ -75,7 +75,7 @@ internal static class SpringParticles
         // water through SwampOrLand.
         ParticleKit.Keep(_live,
             _style == Style.None ? 0 : ParticleKit.Scale(count, f), pos, 45f,
-            _style == Style.FirefliesSwamp ? (ParticleKit.SpotFn)SwampOrLand : Spot, at => Make(at, _style), 3);
+            _style == Style.FirefliesSwamp ? SwampOrLand : Spot, at => Make(at, _style), 3);
     }
 
     // Qual estilo de partícula este bioma pede agora; None se for bioma off ou estação não-partícula.

@@ -114,7 +114,7 @@ internal static class WinterEffects
         var em = ps.emission;
         em.rateOverTime = new ParticleSystem.MinMaxCurve(0f);
         // One burst of 22-34 flakes at a random offset in the cycle.
-        em.SetBursts(new[] { new ParticleSystem.Burst(phase, (short)22, (short)34, 1, 0.1f) });
+        em.SetBursts(new[] { new ParticleSystem.Burst(phase, 22, 34, 1, 0.1f) });
         // The crown source volume.
         ParticleKit.Box(ps, new Vector3(3f, 1f, 3f), radius);
         // Twist as it falls so the thin plates read as flakes, not dust.
@@ -207,7 +207,7 @@ internal static class WinterEffects
         main.maxParticles = 5;
         var em = ps.emission;
         em.rateOverTime = new ParticleSystem.MinMaxCurve(0f);
-        em.SetBursts(new[] { new ParticleSystem.Burst(0f, (short)3, (short)5, 1, 0.1f) });
+        em.SetBursts(new[] { new ParticleSystem.Burst(0f, 3, 5, 1, 0.1f) });
         var shp = ps.shape;
         shp.shapeType = ParticleSystemShapeType.Circle;
         shp.radius = UnityEngine.Random.Range(7f, 11f); // big flat orbit
