@@ -136,7 +136,7 @@ namespace ValheimSeasons
             Material mat = LeafMat();
             if (mat == null) return null;
             ParticleSystem ps = ParticleKit.NewSystem("ValheimSeasons_LeafGust", at, out GameObject host,
-                UnityEngine.Random.Range(8f, 14f));
+                Random.Range(8f, 14f));
             var m = ps.main;
             m.startLifetime = new ParticleSystem.MinMaxCurve(2.5f, 4f);
             m.startSpeed = new ParticleSystem.MinMaxCurve(0f, 0.4f);
@@ -148,7 +148,7 @@ namespace ValheimSeasons
             // No steady emission; each gust is one burst of 12 to 20 leaves, fired 0 to 4 seconds
             // after spawn.
             e.rateOverTime = 0f;
-            e.SetBursts(new[] { new ParticleSystem.Burst(UnityEngine.Random.Range(0f, 4f), 12, 20, 1, 0.1f) });
+            e.SetBursts(new[] { new ParticleSystem.Burst(Random.Range(0f, 4f), 12, 20, 1, 0.1f) });
             ParticleKit.Box(ps, new Vector3(5f, 0.2f, 5f), 0.2f);
             Vector3 w = ParticleKit.Wind();
             var v = ps.velocityOverLifetime;

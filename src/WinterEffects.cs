@@ -94,11 +94,11 @@ internal static class WinterEffects
         var root = new GameObject("ValheimSeasons_TreeSnow");
         root.transform.position = at;
         // The emitter cycle runs 7-15s per tree, so neighbouring trees do not shed in step.
-        var burstAt = UnityEngine.Random.Range(7f, 15f);
+        var burstAt = Random.Range(7f, 15f);
         // The burst time is drawn from 0-6s, always inside the shortest 7s cycle, so every cycle
         // gets its burst.
-        float phase = UnityEngine.Random.Range(0f, 6f);
-        float radius = UnityEngine.Random.Range(5.5f, 8f); // crown spread varies per tree
+        float phase = Random.Range(0f, 6f);
+        float radius = Random.Range(5.5f, 8f); // crown spread varies per tree
         var ps = ParticleKit.NewSystem("Flakes", at, out var go, burstAt);
         // Flakes are parented to a root so the root is what gets returned and tracked in
         // _treeSnow.
@@ -197,7 +197,7 @@ internal static class WinterEffects
         var mat = _birdMat; if (mat == null) return null;
         // The 20-30m height is fixed at spawn; after that only the small vertical velocity changes
         // it.
-        var ps = ParticleKit.NewSystem("ValheimSeasons_Crows", at + Vector3.up * UnityEngine.Random.Range(20f, 30f), out var go, 8f);
+        var ps = ParticleKit.NewSystem("ValheimSeasons_Crows", at + Vector3.up * Random.Range(20f, 30f), out var go, 8f);
         var main = ps.main;
         main.startLifetime = new ParticleSystem.MinMaxCurve(25f, 40f);
         main.startSpeed = new ParticleSystem.MinMaxCurve(0f, 0f);
@@ -210,7 +210,7 @@ internal static class WinterEffects
         em.SetBursts(new[] { new ParticleSystem.Burst(0f, 3, 5, 1, 0.1f) });
         var shp = ps.shape;
         shp.shapeType = ParticleSystemShapeType.Circle;
-        shp.radius = UnityEngine.Random.Range(7f, 11f); // big flat orbit
+        shp.radius = Random.Range(7f, 11f); // big flat orbit
         shp.radiusThickness = 0f;
         shp.rotation = new Vector3(90f, 0f, 0f);   // circle plane = XZ, normal up
         var vel = ps.velocityOverLifetime;
@@ -305,7 +305,7 @@ internal static class Player_UpdateBreathParticles_Patch
         if (timer <= interval) return false;
         timer = 0f;
         // Emits 4 or 5 particles, because the int Range upper bound is exclusive.
-        __instance.m_breathParticles.Emit(UnityEngine.Random.Range(4, 6));
+        __instance.m_breathParticles.Emit(Random.Range(4, 6));
         __instance.m_breathParticles.Play();
         // The original never runs while this prefix applies, so the timer is only advanced here.
         return false;
