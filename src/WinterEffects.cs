@@ -9,7 +9,7 @@ internal static class WinterEffects
 {
     private static readonly List<GameObject> _sparkle = new();
     private static readonly List<GameObject> _treeSnow = new();
-    private static readonly List<GameObject> _biome = new();
+    private static readonly List<GameObject> _biomeExtras = new();
     /// <summary>
     /// Starts just under the 1s threshold so the first tick fires about 0.17s after start instead
     /// of waiting a full second.
@@ -17,7 +17,7 @@ internal static class WinterEffects
     private static float _timer = 0.83f;
     private static Material _birdMat;
     private static Material _flakeMat;
-    private static Heightmap.Biome _biomeFx;
+    private static Heightmap.Biome _extrasBiome;
     private const Heightmap.Biome Seasonal = Heightmap.Biome.Meadows | Heightmap.Biome.BlackForest | Heightmap.Biome.Swamp | Heightmap.Biome.Plains | Heightmap.Biome.Mistlands;
     /// <summary>
     /// Assigns _w as a side effect, so every read of _w must come after this property has been
@@ -94,11 +94,11 @@ internal static class WinterEffects
         var root = new GameObject("ValheimSeasons_TreeSnow");
         root.transform.position = at;
         // The emitter cycle runs 7-15s per tree, so neighbouring trees do not shed in step.
-        var burstAt = UnityEngine.Random.Range(7f, 15f);
+        var burstAt = Random.Range(7f, 15f);
         // The burst time is drawn from 0-6s, always inside the shortest 7s cycle, so every cycle
         // gets its burst.
-        float phase = UnityEngine.Random.Range(0f, 6f);
-        float radius = UnityEngine.Random.Range(5.5f, 8f); // crown spread varies per tree
+        float phase = Random.Range(0f, 6f);
+        float radius = Random.Range(5.5f, 8f); // crown spread varies per tree
         var ps = ParticleKit.NewSystem("Flakes", at, out var go, burstAt);
         // Flakes are parented to a root so the root is what gets returned and tracked in
         // _treeSnow.
@@ -114,7 +114,7 @@ internal static class WinterEffects
         var em = ps.emission;
         em.rateOverTime = new ParticleSystem.MinMaxCurve(0f);
         // One burst of 22-34 flakes at a random offset in the cycle.
-        em.SetBursts(new[] { new ParticleSystem.Burst(phase, (short)22, (short)34, 1, 0.1f) });
+        em.SetBursts(new[] { new ParticleSystem.Burst(phase, 22, 34, 1, 0.1f) });
         // The crown source volume.
         ParticleKit.Box(ps, new Vector3(3f, 1f, 3f), radius);
         // Twist as it falls so the thin plates read as flakes, not dust.
@@ -167,7 +167,7 @@ internal static class WinterEffects
     {
         // On a biome change the old biome's emitters are retired before new ones spawn, so effects
         // never overlap.
-        if (b != _biomeFx) { ParticleKit.Retire(_biome); _biomeFx = b; }
+        if (b != _extrasBiome) { ParticleKit.Retire(_biomeExtras); _extrasBiome = b; }
         switch (b)
         {
             // Crows circle 20-30m up, by day only.
@@ -175,17 +175,17 @@ internal static class WinterEffects
             case Heightmap.Biome.BlackForest:
                 // Crows spawn 35-60m out across a 90m keep radius so the flock circles at a
                 // distance instead of overhead.
-                ParticleKit.Keep(_biome, night ? 0 : ParticleKit.Scale(2, _w), c, 90f, (Vector3 o, out Vector3 at) => ParticleKit.Land(o, 35f, 60f, b, out at), MakeCrows, 2);
+                ParticleKit.Keep(_biomeExtras, night ? 0 : ParticleKit.Scale(2, _w), c, 90f, (Vector3 o, out Vector3 at) => ParticleKit.Land(o, 35f, 60f, b, out at), MakeCrows, 2);
                 break;
             case Heightmap.Biome.Swamp:
-                ParticleKit.Keep(_biome, ParticleKit.Scale(5, _w), c, 35f, SpringParticles.SpotWater, p => SwampSummer.MakeMist(p, new Color(0.78f, 0.86f, 0.95f, 0.18f), new Color(0.88f, 0.93f, 1f, 0.26f)), 2);
+                ParticleKit.Keep(_biomeExtras, ParticleKit.Scale(5, _w), c, 35f, SpringParticles.SpotWater, p => SwampSummer.MakeMist(p, new Color(0.78f, 0.86f, 0.95f, 0.18f), new Color(0.88f, 0.93f, 1f, 0.26f)), 2);
                 break;
             case Heightmap.Biome.Mistlands:
-                ParticleKit.Keep(_biome, ParticleKit.Scale(5, _w), c, 35f, (Vector3 o, out Vector3 at) => ParticleKit.Land(o, 4f, 25f, Heightmap.Biome.Mistlands, out at), p => MistSummer.MakeSpores(p, new Color(0.6f, 0.85f, 1f), new Color(0.88f, 0.96f, 1f)), 2);
+                ParticleKit.Keep(_biomeExtras, ParticleKit.Scale(5, _w), c, 35f, (Vector3 o, out Vector3 at) => ParticleKit.Land(o, 4f, 25f, Heightmap.Biome.Mistlands, out at), p => MistSummer.MakeSpores(p, new Color(0.6f, 0.85f, 1f), new Color(0.88f, 0.96f, 1f)), 2);
                 break;
             default:
                 // A null factory with count 0 only trims what is left; nothing gets spawned.
-                ParticleKit.Keep(_biome, 0, c, 30f, NearSpot, null, 2);
+                ParticleKit.Keep(_biomeExtras, 0, c, 30f, NearSpot, null, 2);
                 break;
         }
     }
@@ -197,7 +197,7 @@ internal static class WinterEffects
         var mat = _birdMat; if (mat == null) return null;
         // The 20-30m height is fixed at spawn; after that only the small vertical velocity changes
         // it.
-        var ps = ParticleKit.NewSystem("ValheimSeasons_Crows", at + Vector3.up * UnityEngine.Random.Range(20f, 30f), out var go, 8f);
+        var ps = ParticleKit.NewSystem("ValheimSeasons_Crows", at + Vector3.up * Random.Range(20f, 30f), out var go, 8f);
         var main = ps.main;
         main.startLifetime = new ParticleSystem.MinMaxCurve(25f, 40f);
         main.startSpeed = new ParticleSystem.MinMaxCurve(0f, 0f);
@@ -207,10 +207,10 @@ internal static class WinterEffects
         main.maxParticles = 5;
         var em = ps.emission;
         em.rateOverTime = new ParticleSystem.MinMaxCurve(0f);
-        em.SetBursts(new[] { new ParticleSystem.Burst(0f, (short)3, (short)5, 1, 0.1f) });
+        em.SetBursts(new[] { new ParticleSystem.Burst(0f, 3, 5, 1, 0.1f) });
         var shp = ps.shape;
         shp.shapeType = ParticleSystemShapeType.Circle;
-        shp.radius = UnityEngine.Random.Range(7f, 11f); // big flat orbit
+        shp.radius = Random.Range(7f, 11f); // big flat orbit
         shp.radiusThickness = 0f;
         shp.rotation = new Vector3(90f, 0f, 0f);   // circle plane = XZ, normal up
         var vel = ps.velocityOverLifetime;
@@ -247,8 +247,8 @@ internal static class WinterEffects
 
     internal static void Reset()
     {
-        ParticleKit.Destroy(_sparkle); ParticleKit.Destroy(_treeSnow); ParticleKit.Destroy(_biome);
-        _biomeFx = 0;
+        ParticleKit.Destroy(_sparkle); ParticleKit.Destroy(_treeSnow); ParticleKit.Destroy(_biomeExtras);
+        _extrasBiome = 0;
         // Players are keys here, so the cache is dropped along with the world.
         _breathCache.Clear();
     }
@@ -305,7 +305,7 @@ internal static class Player_UpdateBreathParticles_Patch
         if (timer <= interval) return false;
         timer = 0f;
         // Emits 4 or 5 particles, because the int Range upper bound is exclusive.
-        __instance.m_breathParticles.Emit(UnityEngine.Random.Range(4, 6));
+        __instance.m_breathParticles.Emit(Random.Range(4, 6));
         __instance.m_breathParticles.Play();
         // The original never runs while this prefix applies, so the timer is only advanced here.
         return false;
