@@ -1,7 +1,5 @@
 using System;
 using System.IO;
-using BepInEx.Configuration;
-using HarmonyLib;
 using UnityEngine;
 
 namespace ValheimSeasons

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using BepInEx.Bootstrap;
-using UnityEngine;
 
 namespace ValheimSeasons
 {

@@ -1,9 +1,3 @@
-using BepInEx;
-using BepInEx.Bootstrap;
-using BepInEx.Configuration;
-using HarmonyLib;
-using UnityEngine;
-
 namespace ValheimSeasons
 {
     /// <summary>

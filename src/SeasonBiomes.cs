@@ -1,5 +1,3 @@
-using HarmonyLib;
-
 namespace ValheimSeasons
 {
     // Biomas sem arte de estação (Montanha, Ashlands, Deep North): a estação some ali.

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using HarmonyLib;
-using UnityEngine;
 
 namespace ValheimSeasons
 {

@@ -1,5 +1,3 @@
-using System;
-
 namespace ValheimSeasons
 {
     // Nomes das quatro estações, do HUD, do relatório e dos comandos, num lugar só.

@@ -1,9 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Linq;
 using System.Reflection;
-using BepInEx;
 using HarmonyLib;
 using UnityEngine;
 
