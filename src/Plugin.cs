@@ -442,7 +442,7 @@ namespace ValheimSeasons
         {
             try
             {
-                string oldDir = System.IO.Path.Combine(BepInEx.Paths.ConfigPath, "IxnodorSeasons");
+                string oldDir = System.IO.Path.Combine(Paths.ConfigPath, "IxnodorSeasons");
                 if (!System.IO.Directory.Exists(oldDir)) return;
                 System.IO.Directory.CreateDirectory(dir);
 
@@ -473,7 +473,7 @@ namespace ValheimSeasons
         {
             // The migration runs first, so a config copied from the old folder becomes the target.
             // The default file is then deleted instead of moved onto it.
-            string dir = System.IO.Path.Combine(BepInEx.Paths.ConfigPath, Name);
+            string dir = System.IO.Path.Combine(Paths.ConfigPath, Name);
             string target = System.IO.Path.Combine(dir, "ValheimSeasons.cfg");
             string original = Config.ConfigFilePath;
             MigrateFromOldName(dir, target);

@@ -69,10 +69,10 @@ namespace ValheimSeasons
                 EnvSetup env = null;
                 // GetCurrentEnvironment is looked up by name through reflection, and any exception
                 // leaves env null, which prints "?".
-                try { env = HarmonyLib.AccessTools.Method(typeof(EnvMan), "GetCurrentEnvironment")?.Invoke(em, null) as EnvSetup; } catch { }
+                try { env = AccessTools.Method(typeof(EnvMan), "GetCurrentEnvironment")?.Invoke(em, null) as EnvSetup; } catch { }
                 // If the field is missing or holds a different type, ps is null and the particle
                 // list shows as none.
-                GameObject[] ps = HarmonyLib.AccessTools.Field(typeof(EnvMan), "m_currentPSystems")?.GetValue(em) as GameObject[];
+                GameObject[] ps = AccessTools.Field(typeof(EnvMan), "m_currentPSystems")?.GetValue(em) as GameObject[];
                 List<string> names = new List<string>();
                 if (ps != null) foreach (GameObject p in ps) if (p != null) names.Add(p.name);
                 string biome = Player.m_localPlayer != null ? Player.m_localPlayer.GetCurrentBiome().ToString() : "?";

@@ -55,7 +55,7 @@ namespace ValheimSeasons
                     if (f != 1f) changed++;
                 }
             }
-            if (changed > 0) ValheimSeasons.Plugin.Log.LogInfo("Spawns ajustados pra " + SeasonText.Name(Mech.S) + ": " + changed + " spawner(s).");
+            if (changed > 0) Plugin.Log.LogInfo("Spawns ajustados pra " + SeasonText.Name(Mech.S) + ": " + changed + " spawner(s).");
         }
 
         internal static void Restore()
