@@ -21,9 +21,9 @@ namespace ValheimSeasons
             // "estacao" and "season" are aliases that share one help text and both route to Run,
             // so a change to the syntax must be made in both.
             new Terminal.ConsoleCommand("estacao", Lang.T("cmd.help", "[info | test <season|off> | test transition <stage> | perf [textures|flowers|particles|all] | hurricane [where|off] | wolves | material | weather | set <spring|summer|fall|winter|auto>] - ValheimSeasons"),
-                args => Run(args as Terminal.ConsoleEventArgs));
+                args => Run(args));
             new Terminal.ConsoleCommand("season", Lang.T("cmd.help", "[info | test <season|off> | test transition <stage> | perf [textures|flowers|particles|all] | hurricane [where|off] | wolves | material | weather | set <spring|summer|fall|winter|auto>] - ValheimSeasons"),
-                args => Run(args as Terminal.ConsoleEventArgs));
+                args => Run(args));
         }
 
         private static void Run(Terminal.ConsoleEventArgs args)
