@@ -15,10 +15,10 @@ namespace ValheimSeasons
         {
             get
             {
-                int season = Mathf.Max(1, SeasonClient.Rules.DaysPerSeason);
+                int seasonDays = Mathf.Max(1, SeasonClient.Rules.DaysPerSeason);
                 // The transition has to end before the season does. With 10 days per season,
                 // TransitionDays is held to 0..9.
-                return Mathf.Clamp(SeasonClient.Rules.TransitionDays, 0, season - 1);
+                return Mathf.Clamp(SeasonClient.Rules.TransitionDays, 0, seasonDays - 1);
             }
         }
 

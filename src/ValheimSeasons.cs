@@ -153,8 +153,8 @@ namespace ValheimSeasons
             // it, even when nothing was changed.
             __state = F.GetValue(__instance);
             if (!Mech.On) { return; }
-            var A = SeasonMechanics.ParseFour(WinterForage.IsMushroom(__instance) ? Mech.R.MushroomRegrow : Mech.R.PickableRegrow)[(int)Mech.S];
-            float v = Convert.ToSingle(__state) * A;
+            var mult = SeasonMechanics.ParseFour(WinterForage.IsMushroom(__instance) ? Mech.R.MushroomRegrow : Mech.R.PickableRegrow)[(int)Mech.S];
+            float v = Convert.ToSingle(__state) * mult;
             // The field may be int or float. The result never drops below 1 minute for an int, or
             // 0.1 for a float, so a zero multiplier cannot make regrowth instant.
             F.SetValue(__instance, F.FieldType == typeof(int) ? (object)Mathf.Max(1, Mathf.RoundToInt(v)) : (object)Mathf.Max(0.1f, v));
@@ -244,8 +244,8 @@ namespace ValheimSeasons
             if (!BeeWinter.Asleep(__instance)) { return; }
             // Keeps only the first hover line and drops the rest, then adds the sleep notice below
             // it.
-            string nl = string.IsNullOrEmpty(__result) ? "" : __result.Split('\n')[0]; // só a primeira linha do hover
-            __result = nl + "\n" + Lang.T("bees.asleep_hover", "<color=#9fd3ff>Bees hibernating: no honey in winter</color>");
+            string firstLine = string.IsNullOrEmpty(__result) ? "" : __result.Split('\n')[0]; // só a primeira linha do hover
+            __result = firstLine + "\n" + Lang.T("bees.asleep_hover", "<color=#9fd3ff>Bees hibernating: no honey in winter</color>");
         }
     }
 
