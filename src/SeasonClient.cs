@@ -136,7 +136,7 @@ namespace ValheimSeasons
             else SetTest(true, (Season)((int)_testSeason + 1));
         }
 
-        internal static void SetTestLayer(int stage)
+        internal static void SetTestStage(int stage)
         {
             if (!Allowed()) return;
             if (!_testing)

@@ -50,7 +50,7 @@ namespace ValheimSeasons
                 {
                     // If the stage does not parse, TryParse leaves stage at 0, so "test
                     // transition" with no number or with text asks for stage 0.
-                    int stage; int.TryParse(third, out stage); SeasonClient.SetTestLayer(stage); return;
+                    int stage; int.TryParse(third, out stage); SeasonClient.SetTestStage(stage); return;
                 }
                 // "test" with no season turns preview mode off; the Summer argument is only passed
                 // along with false.
