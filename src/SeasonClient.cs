@@ -1,7 +1,5 @@
-using System;
 using System.Reflection;
 using HarmonyLib;
-using UnityEngine;
 
 namespace ValheimSeasons
 {
@@ -138,7 +136,7 @@ namespace ValheimSeasons
             else SetTest(true, (Season)((int)_testSeason + 1));
         }
 
-        internal static void SetTestLayer(int stage)
+        internal static void SetTestStage(int stage)
         {
             if (!Allowed()) return;
             if (!_testing)

@@ -1,10 +1,6 @@
-using System;
 using System.Collections.Generic;
-using BepInEx;
-using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
-using Random = System.Random;
 
 namespace ValheimSeasons
 {
@@ -25,9 +21,9 @@ namespace ValheimSeasons
             // "estacao" and "season" are aliases that share one help text and both route to Run,
             // so a change to the syntax must be made in both.
             new Terminal.ConsoleCommand("estacao", Lang.T("cmd.help", "[info | test <season|off> | test transition <stage> | perf [textures|flowers|particles|all] | hurricane [where|off] | wolves | material | weather | set <spring|summer|fall|winter|auto>] - ValheimSeasons"),
-                args => Run(args as Terminal.ConsoleEventArgs));
+                args => Run(args));
             new Terminal.ConsoleCommand("season", Lang.T("cmd.help", "[info | test <season|off> | test transition <stage> | perf [textures|flowers|particles|all] | hurricane [where|off] | wolves | material | weather | set <spring|summer|fall|winter|auto>] - ValheimSeasons"),
-                args => Run(args as Terminal.ConsoleEventArgs));
+                args => Run(args));
         }
 
         private static void Run(Terminal.ConsoleEventArgs args)
@@ -54,7 +50,7 @@ namespace ValheimSeasons
                 {
                     // If the stage does not parse, TryParse leaves stage at 0, so "test
                     // transition" with no number or with text asks for stage 0.
-                    int stage; int.TryParse(third, out stage); SeasonClient.SetTestLayer(stage); return;
+                    int stage; int.TryParse(third, out stage); SeasonClient.SetTestStage(stage); return;
                 }
                 // "test" with no season turns preview mode off; the Summer argument is only passed
                 // along with false.
@@ -73,10 +69,10 @@ namespace ValheimSeasons
                 EnvSetup env = null;
                 // GetCurrentEnvironment is looked up by name through reflection, and any exception
                 // leaves env null, which prints "?".
-                try { env = HarmonyLib.AccessTools.Method(typeof(EnvMan), "GetCurrentEnvironment")?.Invoke(em, null) as EnvSetup; } catch { }
+                try { env = AccessTools.Method(typeof(EnvMan), "GetCurrentEnvironment")?.Invoke(em, null) as EnvSetup; } catch { }
                 // If the field is missing or holds a different type, ps is null and the particle
                 // list shows as none.
-                GameObject[] ps = HarmonyLib.AccessTools.Field(typeof(EnvMan), "m_currentPSystems")?.GetValue(em) as GameObject[];
+                GameObject[] ps = AccessTools.Field(typeof(EnvMan), "m_currentPSystems")?.GetValue(em) as GameObject[];
                 List<string> names = new List<string>();
                 if (ps != null) foreach (GameObject p in ps) if (p != null) names.Add(p.name);
                 string biome = Player.m_localPlayer != null ? Player.m_localPlayer.GetCurrentBiome().ToString() : "?";
