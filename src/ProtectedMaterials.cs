@@ -261,7 +261,7 @@ namespace ValheimSeasons
                 // Read by reflection; any failure logs a warning and returns what was gathered so
                 // far, possibly empty.
                 var field = AccessTools.Field(typeof(ZoneSystem), "m_vegetation");
-                if (!(field?.GetValue(ZoneSystem.instance) is System.Collections.IEnumerable items)) return list;
+                if (!(field?.GetValue(ZoneSystem.instance) is IEnumerable items)) return list;
                 FieldInfo fPrefab = null, fBiome = null;
                 foreach (var item in items)
                 {

@@ -29,7 +29,7 @@ static class SeasonPainter
     internal sealed class PaintRequest
     {
         public string Key, CachePath, SkipPath, MatName, TexName;
-        public UnityEngine.Texture Original;
+        public Texture Original;
         public Season Season;
         public SurfaceKind Kind;
         public Color Tint;
@@ -66,8 +66,8 @@ static class SeasonPainter
     private static float[] _mixGrid;
     private const int MixGridSize = 64;
     private static readonly Dictionary<string, Texture2D> _generated = new Dictionary<string, Texture2D>();
-    private static readonly Dictionary<UnityEngine.Texture, UnityEngine.Texture> _source =
-        new Dictionary<UnityEngine.Texture, Texture>();
+    private static readonly Dictionary<Texture, Texture> _source =
+        new Dictionary<Texture, Texture>();
     private static readonly HashSet<string> _skip = new HashSet<string>();
     private static readonly Dictionary<string, PaintRequest> _pending = new Dictionary<string, PaintRequest>();
     private static readonly object _paintLock = new object();
@@ -90,7 +90,7 @@ static class SeasonPainter
 
     /// <summary>Textura misturada entre as estações a e b na proporção t. t &lt;= 0 resolve como estação a,
     /// t &gt;= 1 como estação b.</summary>
-    internal static Status RequestMix(string materialName, UnityEngine.Texture original,
+    internal static Status RequestMix(string materialName, Texture original,
         Season a, Season b, float t, Color tint,
         out Texture2D tex, out PaintRequest req)
     {
@@ -127,7 +127,7 @@ static class SeasonPainter
         return Status.Pending;
     }
 
-    private static void Side(string matName, UnityEngine.Texture original, Season s, Color tint,
+    private static void Side(string matName, Texture original, Season s, Color tint,
         out Texture2D tex, out string key)
     {
         key = null;
@@ -386,17 +386,17 @@ static class SeasonPainter
         if (reapply) SeasonVisuals.Apply();
     }
 
-    internal static UnityEngine.Texture SourceOf(UnityEngine.Texture t)
+    internal static Texture SourceOf(Texture t)
     {
         return t != null && _source.TryGetValue(t, out var original) ? original : t;
     }
 
-    internal static bool IsGenerated(UnityEngine.Texture t)
+    internal static bool IsGenerated(Texture t)
     {
         return t != null && _source.ContainsKey(t);
     }
 
-    internal static bool IsSnowTile(UnityEngine.Texture t) { return t != null && t == _snowTile; }
+    internal static bool IsSnowTile(Texture t) { return t != null && t == _snowTile; }
 
     internal static void ReleaseAll()
     {
@@ -409,7 +409,7 @@ static class SeasonPainter
         _snowTile = null;
     }
 
-    internal static void ReleaseUnused(HashSet<UnityEngine.Texture> inUse)
+    internal static void ReleaseUnused(HashSet<Texture> inUse)
     {
         List<string> stale = new List<string>();
         foreach (var kvp in _generated)
@@ -427,7 +427,7 @@ static class SeasonPainter
 
     // ---------- geração ----------
 
-    internal static Status Request(string materialName, UnityEngine.Texture original, Season season,
+    internal static Status Request(string materialName, Texture original, Season season,
         Color tint, out Texture2D tex, out PaintRequest req)
     {
         tex = null;
@@ -1904,7 +1904,7 @@ static class SeasonPainter
     private static float Lum(Px p) { return p.r * 0.299f + p.g * 0.587f + p.b * 0.114f; }
 
     // ---------- leitura da GPU ----------
-    private static Color32[] ReadBack(UnityEngine.Texture src, int maxSize, out int w, out int h)
+    private static Color32[] ReadBack(Texture src, int maxSize, out int w, out int h)
     {
         w = src.width; h = src.height;
         // Only downscaling is done, keeping the aspect ratio. For example, 4096 by 2048 with a

@@ -37,8 +37,8 @@ namespace ValheimSeasons
         private static readonly Dictionary<Material, HashSet<string>> _passTex = new Dictionary<Material, HashSet<string>>();
 
         // Texturas de musgo que nunca são trocadas.
-        private static readonly System.Collections.Generic.HashSet<string> SkipMoss =
-            new System.Collections.Generic.HashSet<string> { "Ash_d", "pillar_snow_d2" };
+        private static readonly HashSet<string> SkipMoss =
+            new HashSet<string> { "Ash_d", "pillar_snow_d2" };
 
         private static void MarkTex(Material mat, string prop)
         {
@@ -580,7 +580,7 @@ namespace ValheimSeasons
         }
 
         // Texturas originais por nome de material e propriedade.
-        private static readonly System.Collections.Generic.Dictionary<string, Texture> _origByName = new System.Collections.Generic.Dictionary<string, Texture>();
+        private static readonly Dictionary<string, Texture> _origByName = new Dictionary<string, Texture>();
 
         private static string Key(Material mat, string prop)
         {
@@ -767,9 +767,9 @@ namespace ValheimSeasons
             _regenerate = _regenerate ?? AccessTools.Method(typeof(Heightmap), "Regenerate");
             // Without Regenerate there is no way to rebuild a chunk, so the pass is skipped.
             if (_regenerate == null) yield break;
-            var all = new System.Collections.Generic.List<Heightmap>();
-            System.Collections.IEnumerable list = null;
-            try { list = _getAll?.Invoke(null, null) as System.Collections.IEnumerable; } catch { }
+            var all = new List<Heightmap>();
+            IEnumerable list = null;
+            try { list = _getAll?.Invoke(null, null) as IEnumerable; } catch { }
             // When the list method is missing or fails, all Heightmap objects in the scene are
             // searched instead.
             if (list == null) list = Object.FindObjectsByType<Heightmap>(FindObjectsSortMode.None);

@@ -10,7 +10,7 @@ namespace ValheimSeasons
     {
         private enum Kind { Clear, Rain, Storm, Mist, Other }
 
-        private static System.Reflection.FieldInfo[] _fields;
+        private static FieldInfo[] _fields;
 
         private static Kind Classify(EnvEntry e)
         {
