@@ -1250,7 +1250,7 @@ static class SeasonPainter
                 {
                     float hu, sat, val; Color.RGBToHSV(new Color(px[i].r, px[i].g, px[i].b), out hu, out sat, out val);
                     float vn = Fbm(x / (float)w * 5f + seed, v * 5f - seed, 2);
-                    Color area;
+                    Color c;
                     if (season == Season.Spring)
                     {
                         float amt = Mathf.Max(sand * 0.9f, solid * 0.3f);
@@ -1275,8 +1275,8 @@ static class SeasonPainter
                         sat = Mathf.Clamp01(sat * Mathf.Lerp(1f, 1.15f, amt));
                         val = Mathf.Clamp01(val * Mathf.Lerp(1f, 1f - 0.35f * dark, amt));
                     }
-                    area = Color.HSVToRGB(hu, sat, val);
-                    px[i].r = area.r; px[i].g = area.g; px[i].b = area.b;
+                    c = Color.HSVToRGB(hu, sat, val);
+                    px[i].r = c.r; px[i].g = c.g; px[i].b = c.b;
                 }
             }
         }
@@ -1310,11 +1310,11 @@ static class SeasonPainter
                 float vn = Fbm(x / (float)w * 5f + seed, v * 5f - seed, 2);
                 float yellow = Mathf.Lerp(0.09f, 0.14f, vn);
                 float amt = Mathf.Clamp01(leaf * 1.5f) * fall;
-                Color area = Color.HSVToRGB(
+                Color c = Color.HSVToRGB(
                     Mathf.Lerp(hu, yellow, amt),
                     Mathf.Clamp01(s * Mathf.Lerp(1f, 1.15f, amt)),
                     Mathf.Clamp01(bv * Mathf.Lerp(1f, 1.08f, amt)));
-                px[i].r = area.r; px[i].g = area.g; px[i].b = area.b;
+                px[i].r = c.r; px[i].g = c.g; px[i].b = c.b;
             }
         }
     }
@@ -1462,11 +1462,11 @@ static class SeasonPainter
                 float vn = Fbm(x / (float)w * 4f + seed, v * 4f - seed, 2);
                 float yellow = Mathf.Lerp(hueA, hueB, vn);
                 float amt = Mathf.Clamp01(leaf * fall * mul);
-                Color area = Color.HSVToRGB(
+                Color c = Color.HSVToRGB(
                     Mathf.Lerp(hu, yellow, amt),
                     Mathf.Clamp01(s * Mathf.Lerp(1f, satMul, amt)),
                     Mathf.Clamp01(bv * Mathf.Lerp(1f, valMul, amt)));
-                px[i].r = area.r; px[i].g = area.g; px[i].b = area.b;
+                px[i].r = c.r; px[i].g = c.g; px[i].b = c.b;
                 if (drop > 0f)
                 {
                     // folhas caindo: buracos esparsos na copa
@@ -1843,7 +1843,7 @@ static class SeasonPainter
     /// <summary>Expande o miolo para pixels opacos vizinhos que não são agulha, perto das linhas onde ele já existe.</summary>
     private static void GrowCore(Px[] px, int w, int h, bool[] core)
     {
-        var low = new bool[h];
+        var inBand = new bool[h];
         int band = Mathf.Max(2, Mathf.RoundToInt(h * 0.08f));
         bool any = false;
         for (int y = 0; y < h; y++)
@@ -1854,7 +1854,7 @@ static class SeasonPainter
                 {
                     any = true;
                     for (int j = Mathf.Max(0, y - band); j <= Mathf.Min(h - 1, y + band); j++)
-                        low[j] = true;
+                        inBand[j] = true;
                     break;
                 }
         }
@@ -1871,7 +1871,7 @@ static class SeasonPainter
                 int ny = y + (k == 2 ? 1 : k == 3 ? -1 : 0);
                 // Growth is limited to rows within 8% of the height of rows that already have core
                 // pixels.
-                if (nx < 0 || ny < 0 || nx >= w || ny >= h || !low[ny]) continue;
+                if (nx < 0 || ny < 0 || nx >= w || ny >= h || !inBand[ny]) continue;
                 int j = ny * w + nx;
                 if (core[j] || px[j].a < 0.5f) continue;
                 // Clearly needle-coloured pixels stop the growth, so the trunk does not spread

@@ -193,11 +193,11 @@ namespace ValheimSeasons
         {
             float step = SeasonPhase.LaggedStep(stepIn, cur);
             if (step <= 0f) return 0f;
-            int N = SeasonPhase.Steps;
-            int grassStep = Mathf.Clamp(SeasonClient.Rules.GrassStep, 1, N);
+            int steps = SeasonPhase.Steps;
+            int grassStep = Mathf.Clamp(SeasonClient.Rules.GrassStep, 1, steps);
             // bushStep is clamped to at least grassStep so bushes never change before the ground
             // and the bush ramp denominator is at least 1.
-            int bushStep = Mathf.Clamp(SeasonClient.Rules.BushStep, grassStep, N);
+            int bushStep = Mathf.Clamp(SeasonClient.Rules.BushStep, grassStep, steps);
             // Without smooth transition every group is either fully current or fully next, and
             // trees always stay at 0.
             if (!Plugin.SmoothTransition.Value)
@@ -219,7 +219,7 @@ namespace ValheimSeasons
                         : step < grassStep ? 0f
                         : (step - grassStep + 1f) / (bushStep - grassStep + 1f);
                 default:
-                    return Mathf.Clamp01(step / (N + 1f));
+                    return Mathf.Clamp01(step / (steps + 1f));
             }
         }
 
@@ -469,14 +469,14 @@ namespace ValheimSeasons
 
         private static Texture2D FallGround(Texture original)
         {
-            float sat = Plugin.FallGrassGreen.Value;
-            if (sat > 0.01f)
+            float green = Plugin.FallGrassGreen.Value;
+            if (green > 0.01f)
             {
                 // Cache key holds texture name, instance id and strength to two decimals, so 0.504
                 // and 0.496 share an entry while two textures with one name do not.
-                string key = (original ? original.name + original.GetInstanceID() : "none") + "@" + sat.ToString("F2");
+                string key = (original ? original.name + original.GetInstanceID() : "none") + "@" + green.ToString("F2");
                 if (_fallMix.TryGetValue(key, out var mix) && mix != null) return mix;
-                var blended = SeasonPainter.FallGroundMix(original, Straw, sat);
+                var blended = SeasonPainter.FallGroundMix(original, Straw, green);
                 if (blended != null) { _fallMix[key] = blended; return blended; }
             }
             // Falls back to a 2x2 straw tile when no mix is wanted or the blend fails; it is kept
@@ -588,11 +588,11 @@ namespace ValheimSeasons
         }
 
         // Troca a textura de musgo pela da estação; no outono também deixa a cor dourada.
-        private static void AssignMoss(Material mat, Texture moss, Texture2D gold, Season season)
+        private static void AssignMoss(Material mat, Texture moss, Texture2D seasonal, Season season)
         {
             Backup(mat, "_MossTex");
-            CopySampler(SeasonPainter.SourceOf(moss), gold);
-            mat.SetTexture(MossTexId, gold);
+            CopySampler(SeasonPainter.SourceOf(moss), seasonal);
+            mat.SetTexture(MossTexId, seasonal);
             if (season == Season.Fall) SetMossColor(mat, GoldMoss);
         }
 
