@@ -707,9 +707,8 @@ static class SeasonPainter
             }
             // hi is the scale that meets the target. Using lo could leave the mip with slightly
             // less coverage than level 0.
-            float scaleA = hi;
             for (int i = 0; i < px.Length; i++)
-                px[i].a = (byte)Mathf.Min(255, Mathf.RoundToInt(px[i].a * scaleA));
+                px[i].a = (byte)Mathf.Min(255, Mathf.RoundToInt(px[i].a * hi));
             tex.SetPixels32(px, m);
         }
         tex.Apply(false, false);
@@ -764,8 +763,7 @@ static class SeasonPainter
                     for (int i = 0; i < px.Length; i++) if (px[i].a * mid >= thr) c++;
                     if ((float)c / px.Length < target) lo = mid; else hi = mid;
                 }
-                float scaleA = hi;
-                for (int i = 0; i < px.Length; i++) px[i].a = (byte)Math.Min(255, (int)Math.Round(px[i].a * scaleA));
+                for (int i = 0; i < px.Length; i++) px[i].a = (byte)Math.Min(255, (int)Math.Round(px[i].a * hi));
             }
         }
         return levels.ToArray();
@@ -1361,10 +1359,9 @@ static class SeasonPainter
     {
         float lum = Lum(p);
         Color fr = new Color(0.8f, 0.85f, 0.95f) * (0.55f + 0.6f * lum);
-        float neutral = lum;
-        float fr2 = Mathf.Lerp(p.r, neutral, 0.5f);
-        float fg = Mathf.Lerp(p.g, neutral, 0.5f);
-        float fb = Mathf.Lerp(p.b, neutral, 0.5f) + 0.03f;
+        float fr2 = Mathf.Lerp(p.r, lum, 0.5f);
+        float fg = Mathf.Lerp(p.g, lum, 0.5f);
+        float fb = Mathf.Lerp(p.b, lum, 0.5f) + 0.03f;
         p.r = Mathf.Lerp(fr2, fr.r, amount);
         p.g = Mathf.Lerp(fg, fr.g, amount);
         p.b = Mathf.Lerp(fb, fr.b, amount);
