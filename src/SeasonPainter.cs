@@ -1,18 +1,11 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
-using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 using BepInEx;
-using HarmonyLib;
-using System.Runtime.CompilerServices;
 using UnityEngine;
-using UnityEngine.Profiling;
-using UnityEngine.Rendering;
-using UnityEngine.SceneManagement;
 
 namespace ValheimSeasons;
 
@@ -36,7 +29,7 @@ static class SeasonPainter
     internal sealed class PaintRequest
     {
         public string Key, CachePath, SkipPath, MatName, TexName;
-        public UnityEngine.Texture Original;
+        public Texture Original;
         public Season Season;
         public SurfaceKind Kind;
         public Color Tint;
@@ -73,8 +66,8 @@ static class SeasonPainter
     private static float[] _mixGrid;
     private const int MixGridSize = 64;
     private static readonly Dictionary<string, Texture2D> _generated = new Dictionary<string, Texture2D>();
-    private static readonly Dictionary<UnityEngine.Texture, UnityEngine.Texture> _source =
-        new Dictionary<UnityEngine.Texture, Texture>();
+    private static readonly Dictionary<Texture, Texture> _source =
+        new Dictionary<Texture, Texture>();
     private static readonly HashSet<string> _skip = new HashSet<string>();
     private static readonly Dictionary<string, PaintRequest> _pending = new Dictionary<string, PaintRequest>();
     private static readonly object _paintLock = new object();
@@ -97,7 +90,7 @@ static class SeasonPainter
 
     /// <summary>Textura misturada entre as estações a e b na proporção t. t &lt;= 0 resolve como estação a,
     /// t &gt;= 1 como estação b.</summary>
-    internal static Status RequestMix(string materialName, UnityEngine.Texture original,
+    internal static Status RequestMix(string materialName, Texture original,
         Season a, Season b, float t, Color tint,
         out Texture2D tex, out PaintRequest req)
     {
@@ -134,7 +127,7 @@ static class SeasonPainter
         return Status.Pending;
     }
 
-    private static void Side(string matName, UnityEngine.Texture original, Season s, Color tint,
+    private static void Side(string matName, Texture original, Season s, Color tint,
         out Texture2D tex, out string key)
     {
         key = null;
@@ -393,17 +386,17 @@ static class SeasonPainter
         if (reapply) SeasonVisuals.Apply();
     }
 
-    internal static UnityEngine.Texture SourceOf(UnityEngine.Texture t)
+    internal static Texture SourceOf(Texture t)
     {
         return t != null && _source.TryGetValue(t, out var original) ? original : t;
     }
 
-    internal static bool IsGenerated(UnityEngine.Texture t)
+    internal static bool IsGenerated(Texture t)
     {
         return t != null && _source.ContainsKey(t);
     }
 
-    internal static bool IsSnowTile(UnityEngine.Texture t) { return t != null && t == _snowTile; }
+    internal static bool IsSnowTile(Texture t) { return t != null && t == _snowTile; }
 
     internal static void ReleaseAll()
     {
@@ -416,7 +409,7 @@ static class SeasonPainter
         _snowTile = null;
     }
 
-    internal static void ReleaseUnused(HashSet<UnityEngine.Texture> inUse)
+    internal static void ReleaseUnused(HashSet<Texture> inUse)
     {
         List<string> stale = new List<string>();
         foreach (var kvp in _generated)
@@ -434,7 +427,7 @@ static class SeasonPainter
 
     // ---------- geração ----------
 
-    internal static Status Request(string materialName, UnityEngine.Texture original, Season season,
+    internal static Status Request(string materialName, Texture original, Season season,
         Color tint, out Texture2D tex, out PaintRequest req)
     {
         tex = null;
@@ -714,9 +707,8 @@ static class SeasonPainter
             }
             // hi is the scale that meets the target. Using lo could leave the mip with slightly
             // less coverage than level 0.
-            float scaleA = hi;
             for (int i = 0; i < px.Length; i++)
-                px[i].a = (byte)Mathf.Min(255, Mathf.RoundToInt(px[i].a * scaleA));
+                px[i].a = (byte)Mathf.Min(255, Mathf.RoundToInt(px[i].a * hi));
             tex.SetPixels32(px, m);
         }
         tex.Apply(false, false);
@@ -771,8 +763,7 @@ static class SeasonPainter
                     for (int i = 0; i < px.Length; i++) if (px[i].a * mid >= thr) c++;
                     if ((float)c / px.Length < target) lo = mid; else hi = mid;
                 }
-                float scaleA = hi;
-                for (int i = 0; i < px.Length; i++) px[i].a = (byte)Math.Min(255, (int)Math.Round(px[i].a * scaleA));
+                for (int i = 0; i < px.Length; i++) px[i].a = (byte)Math.Min(255, (int)Math.Round(px[i].a * hi));
             }
         }
         return levels.ToArray();
@@ -1257,7 +1248,7 @@ static class SeasonPainter
                 {
                     float hu, sat, val; Color.RGBToHSV(new Color(px[i].r, px[i].g, px[i].b), out hu, out sat, out val);
                     float vn = Fbm(x / (float)w * 5f + seed, v * 5f - seed, 2);
-                    Color area;
+                    Color c;
                     if (season == Season.Spring)
                     {
                         float amt = Mathf.Max(sand * 0.9f, solid * 0.3f);
@@ -1282,8 +1273,8 @@ static class SeasonPainter
                         sat = Mathf.Clamp01(sat * Mathf.Lerp(1f, 1.15f, amt));
                         val = Mathf.Clamp01(val * Mathf.Lerp(1f, 1f - 0.35f * dark, amt));
                     }
-                    area = Color.HSVToRGB(hu, sat, val);
-                    px[i].r = area.r; px[i].g = area.g; px[i].b = area.b;
+                    c = Color.HSVToRGB(hu, sat, val);
+                    px[i].r = c.r; px[i].g = c.g; px[i].b = c.b;
                 }
             }
         }
@@ -1317,11 +1308,11 @@ static class SeasonPainter
                 float vn = Fbm(x / (float)w * 5f + seed, v * 5f - seed, 2);
                 float yellow = Mathf.Lerp(0.09f, 0.14f, vn);
                 float amt = Mathf.Clamp01(leaf * 1.5f) * fall;
-                Color area = Color.HSVToRGB(
+                Color c = Color.HSVToRGB(
                     Mathf.Lerp(hu, yellow, amt),
                     Mathf.Clamp01(s * Mathf.Lerp(1f, 1.15f, amt)),
                     Mathf.Clamp01(bv * Mathf.Lerp(1f, 1.08f, amt)));
-                px[i].r = area.r; px[i].g = area.g; px[i].b = area.b;
+                px[i].r = c.r; px[i].g = c.g; px[i].b = c.b;
             }
         }
     }
@@ -1368,10 +1359,9 @@ static class SeasonPainter
     {
         float lum = Lum(p);
         Color fr = new Color(0.8f, 0.85f, 0.95f) * (0.55f + 0.6f * lum);
-        float neutral = lum;
-        float fr2 = Mathf.Lerp(p.r, neutral, 0.5f);
-        float fg = Mathf.Lerp(p.g, neutral, 0.5f);
-        float fb = Mathf.Lerp(p.b, neutral, 0.5f) + 0.03f;
+        float fr2 = Mathf.Lerp(p.r, lum, 0.5f);
+        float fg = Mathf.Lerp(p.g, lum, 0.5f);
+        float fb = Mathf.Lerp(p.b, lum, 0.5f) + 0.03f;
         p.r = Mathf.Lerp(fr2, fr.r, amount);
         p.g = Mathf.Lerp(fg, fr.g, amount);
         p.b = Mathf.Lerp(fb, fr.b, amount);
@@ -1469,11 +1459,11 @@ static class SeasonPainter
                 float vn = Fbm(x / (float)w * 4f + seed, v * 4f - seed, 2);
                 float yellow = Mathf.Lerp(hueA, hueB, vn);
                 float amt = Mathf.Clamp01(leaf * fall * mul);
-                Color area = Color.HSVToRGB(
+                Color c = Color.HSVToRGB(
                     Mathf.Lerp(hu, yellow, amt),
                     Mathf.Clamp01(s * Mathf.Lerp(1f, satMul, amt)),
                     Mathf.Clamp01(bv * Mathf.Lerp(1f, valMul, amt)));
-                px[i].r = area.r; px[i].g = area.g; px[i].b = area.b;
+                px[i].r = c.r; px[i].g = c.g; px[i].b = c.b;
                 if (drop > 0f)
                 {
                     // folhas caindo: buracos esparsos na copa
@@ -1850,7 +1840,7 @@ static class SeasonPainter
     /// <summary>Expande o miolo para pixels opacos vizinhos que não são agulha, perto das linhas onde ele já existe.</summary>
     private static void GrowCore(Px[] px, int w, int h, bool[] core)
     {
-        var low = new bool[h];
+        var inBand = new bool[h];
         int band = Mathf.Max(2, Mathf.RoundToInt(h * 0.08f));
         bool any = false;
         for (int y = 0; y < h; y++)
@@ -1861,7 +1851,7 @@ static class SeasonPainter
                 {
                     any = true;
                     for (int j = Mathf.Max(0, y - band); j <= Mathf.Min(h - 1, y + band); j++)
-                        low[j] = true;
+                        inBand[j] = true;
                     break;
                 }
         }
@@ -1878,7 +1868,7 @@ static class SeasonPainter
                 int ny = y + (k == 2 ? 1 : k == 3 ? -1 : 0);
                 // Growth is limited to rows within 8% of the height of rows that already have core
                 // pixels.
-                if (nx < 0 || ny < 0 || nx >= w || ny >= h || !low[ny]) continue;
+                if (nx < 0 || ny < 0 || nx >= w || ny >= h || !inBand[ny]) continue;
                 int j = ny * w + nx;
                 if (core[j] || px[j].a < 0.5f) continue;
                 // Clearly needle-coloured pixels stop the growth, so the trunk does not spread
@@ -1911,7 +1901,7 @@ static class SeasonPainter
     private static float Lum(Px p) { return p.r * 0.299f + p.g * 0.587f + p.b * 0.114f; }
 
     // ---------- leitura da GPU ----------
-    private static Color32[] ReadBack(UnityEngine.Texture src, int maxSize, out int w, out int h)
+    private static Color32[] ReadBack(Texture src, int maxSize, out int w, out int h)
     {
         w = src.width; h = src.height;
         // Only downscaling is done, keeping the aspect ratio. For example, 4096 by 2048 with a

@@ -1,7 +1,5 @@
-using System;
 using System.Collections.Generic;
 using System.Reflection;
-using HarmonyLib;
 using UnityEngine;
 
 namespace ValheimSeasons
@@ -12,7 +10,7 @@ namespace ValheimSeasons
     {
         private enum Kind { Clear, Rain, Storm, Mist, Other }
 
-        private static System.Reflection.FieldInfo[] _fields;
+        private static FieldInfo[] _fields;
 
         private static Kind Classify(EnvEntry e)
         {
