@@ -1,5 +1,5 @@
 // Stand-in for the engine (UnityEngine): shaders, materials, textures that hold their pixels, render textures and
-// Blit, renderers, meshes, LOD groups, render settings, system info, sprites, player prefs, scenes and the profiler.
+// Blit, renderers, meshes, LOD groups, render settings, system info, sprites, player prefs and scenes.
 // Host-facing: SystemInfo.graphicsDeviceType is settable (Null for a headless run), Shader.GetGlobalFloat/Texture
 // read what SetGlobal* stored, SceneManager.LoadScene(name) names the active scene (objects are kept).
 using System;
@@ -415,14 +415,5 @@ namespace UnityEngine.SceneManagement
 
         // Only names the active scene; no object is unloaded.
         public static void LoadScene(string sceneName) => _active = sceneName;
-    }
-}
-
-namespace UnityEngine.Profiling
-{
-    public static class Profiler
-    {
-        public static void BeginSample(string name) { }
-        public static void EndSample() { }
     }
 }
