@@ -162,10 +162,10 @@ internal static class CropCalendar
         return start > 0 && start < now ? start : now;
     }
 
-    /// <summary>Fim do último inverno (início da primavera seguinte) em segundos de jogo, ou now se desconhecido.</summary>
+    /// <summary>Fim do último inverno (início da primavera seguinte) em segundos de jogo, ou now se desconhecido ou em prévia de teste.</summary>
     static double WinterEndSeconds(double now)
     {
-        if (!SeasonClient.HasState || SeasonClient.State.Forced || SeasonClient.State.Season == Season.Winter || EnvMan.instance == null) return now;
+        if (!SeasonClient.HasState || SeasonClient.State.Forced || SeasonClient.Testing || SeasonClient.State.Season == Season.Winter || EnvMan.instance == null) return now;
         int daysPerSeason = Math.Max(1, SeasonClient.Rules.DaysPerSeason);
         // The current season's first day, one season back for each season since spring.
         double springStartDay = SeasonClient.State.Day - (daysPerSeason - 1 - SeasonClient.State.DaysLeft) - (int)SeasonClient.State.Season * daysPerSeason;

@@ -64,6 +64,25 @@ namespace ValheimSeasons.Tests
         }
 
         [Fact]
+        public void WinterPreviewPausesACropUntilThePreviewTurnsToSpring()
+        {
+            TestHost.NewWorld();
+            TestHost.Type("devcommands");
+            TestHost.Type("skiptime 1000");
+            global::Plant crop = Near<global::Plant>("sapling_carrot");
+            TestHost.Type("season test winter");
+            TestHost.Type("wait 11");
+            Assert.Contains("Frozen: nothing grows in winter", crop.GetHoverText());
+            TestHost.Type("skiptime 20000");
+            TestHost.Type("season test spring");
+            TestHost.Type("wait 11");
+            // The world's own spring began before the preview's winter: the pause still ends now.
+            Assert.True(crop);
+            TestHost.Type("skiptime 1000");
+            Assert.False(crop);
+        }
+
+        [Fact]
         public void FallHarvestGivesTheBonusButNotForSeeds()
         {
             TestHost.NewWorld();
